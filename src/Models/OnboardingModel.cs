@@ -1,0 +1,11 @@
+namespace Quavefen.Models
+{
+    public class OnboardingModel
+    {
+        public string ImageName { get; set; }
+
+        public string Title { get; set; }
+
+        public string Content { get; set; }
+    }
+}

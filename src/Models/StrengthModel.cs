@@ -1,0 +1,12 @@
+namespace Quavefen.Models
+{
+    /// <summary>
+    /// Value is the numeric strength, and Code matches the strength codes used on pods.
+    /// </summary>
+    public class StrengthModel
+    {
+        public float Value { get; set; }
+
+        public int Code { get; set; }
+    }
+}

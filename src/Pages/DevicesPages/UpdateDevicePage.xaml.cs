@@ -1,0 +1,25 @@
+using Quavefen.Models;
+using Quavefen.ViewModels.DevicesModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Quavefen.Pages.DevicesPages
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class UpdateDevicePage : ContentPage
+    {
+        public UpdateDevicePage(BLEDeviceModel bleDeviceModel)
+        {
+            InitializeComponent();
+            UpdateDeviceViewModel viewModel = new UpdateDeviceViewModel(this.Navigation, bleDeviceModel);
+
+            // The XAML binds IsUpdating, UpdateProgress, BLEDeviceModel and both commands against
+            // this view model.
+            BindingContext = viewModel;
+
+
+        }
+
+      
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using Quavefen.Extensions;
+using Quavefen.ViewModels.SonicsModels;
+using Xamarin.Forms;
+
+namespace Quavefen.Pages.SonicsPages
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SonicsPage : ContentPage
+    {
+        public SonicsPage()
+        {
+            InitializeComponent();
+            // The view model gets this page's Navigation so its commands can push pages from here.
+            var vm = new SonicsViewModel(Navigation);
+            BindingContext = vm;
+        }
+
+        void MenuBtnClicked(object sender, EventArgs e)
+        {
+            // Only opens the side menu when the app root is a FlyoutPage; otherwise the tap does
+            // nothing.
+            if (Application.Current.MainPage is FlyoutPage MenuView)
+                MenuView.IsPresented = true;
+        }
+    }
+}

@@ -13,6 +13,6 @@ namespace Quavefen.Models
         public bool EnableLostMemoryAlarm { get; set; }
         public string UserReadableFirmwareVersionString { get; set; }
         public bool IsFirmwareUpdateAvailable { get; set; }
-        public FirmwareVersionDeviceResponse FirmwareVersionDeviceResponse { get; set; }
+        public GetCurrentFirmwareVersionDeviceResponse FirmwareVersionDeviceResponse { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using Xamarin.Forms;
+
 namespace Quavefen.Models
 {
     /// <summary>
@@ -8,5 +10,11 @@ namespace Quavefen.Models
         public float Value { get; set; }
 
         public int Code { get; set; }
+
+        public Color Color { get; set; }
+
+        public Color LabelColor { get; set; }
+
+        public Color LabelPlainColor { get; set; }
     }
 }

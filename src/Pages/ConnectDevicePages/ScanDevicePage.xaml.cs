@@ -1,5 +1,4 @@
 using Lottie.Forms;
-using Quavefen.Constants;
 using Quavefen.Services;
 using Quavefen.ViewModels.ScanDeviceModels;
 using Xamarin.Forms;

@@ -8,7 +8,7 @@ using Quavefen.Services.Api.QuavefenApi;
 using Quavefen.Services.Api.QuavefenApi.Schema.Mutation;
 using Quavefen.Services.Api.QuavefenApi.Schema.Queries;
 using Quavefen.Services.BLE;
-using Quavefen.ViewModels.Device;
+using Quavefen.ViewModels.DevicesModels;
 using XamEffects;
 using Xamarin.Essentials;
 using Xamarin.Forms;

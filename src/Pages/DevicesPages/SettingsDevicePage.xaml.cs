@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Quavefen.Pages.DevicesPages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsDevicePage : Xamarin.Forms.ContentPage
     {
         public SettingsDevicePage(Xamarin.Forms.INavigation navigation, Quavefen.Models.BLEDeviceModel bleDeviceModel)

@@ -1,4 +1,3 @@
-using Quavefen.Constants;
 using Quavefen.ViewModels.ProfileModels;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;

@@ -2,6 +2,7 @@ using System;
 using Quavefen.Extensions;
 using Quavefen.ViewModels.SonicsModels;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace Quavefen.Pages.SonicsPages
 {

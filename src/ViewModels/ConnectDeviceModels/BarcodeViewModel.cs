@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Input;
-using Quavefen.Views.ConnectDeviceViews;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Input;
 using Quavefen.Pages.ConnectDevicePages;
-using Quavefen.Views.ConnectDeviceViews;
 using Xamarin.Forms;
 
 namespace Quavefen.ViewModels.ConnectDeviceModels

@@ -2,6 +2,7 @@ using GraphQL.Client.Http;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
+using Quavefen.Helpers;
 using Quavefen.Models;
 using Quavefen.Services;
 using Quavefen.Pages;
@@ -113,6 +114,10 @@ namespace Quavefen
             {
                 FirebaseToken = p.Token;
             };
+
+            // Sends what the database holds for the back end (deleted and updated devices, sonics,
+            // consumption events) twice a minute while the app runs.
+            new TimerService(TimeSpan.FromSeconds(30), () => _ = SyncHelper.SynchronizeAsync()).Start();
         }
 
         /// <summary>

@@ -1,0 +1,103 @@
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Quavefen.Models;
+using Quavefen.Services;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+
+namespace Quavefen.Helpers
+{
+    /// <summary>
+    /// Sends the changes the database holds for the back end: deleted and updated devices,
+    /// activated and deleted sonics and consumption events; then pulls the user's sonics.
+    /// </summary>
+    public static class SyncHelper
+    {
+        /// <summary>
+        /// 1 while a synchronization runs, so timer ticks never overlap.
+        /// </summary>
+        private static int _isSynchronizing;
+
+        public static async Task SynchronizeAsync()
+        {
+            if (!int.TryParse(Preferences.Get("userID", string.Empty), out int userID)
+                || Interlocked.Exchange(ref _isSynchronizing, 1) == 1)
+                return;
+
+            try
+            {
+                var customerDeviceService = DependencyService.Get<ICustomerDeviceService>();
+                var customerSonicService = DependencyService.Get<ICustomerSonicService>();
+
+                foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToDeletedByUserAsync(userID))
+                {
+                    if ((await customerDeviceService.DeleteCustomerDeviceAsync(dbDeviceModel)).ErrorResponseModel == null)
+                        App.Database.DeleteDBDeviceModelAsync(dbDeviceModel);
+                }
+
+                foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToPatchedByUserAsync(userID))
+                {
+                    if ((await customerDeviceService.PatchCustomerDeviceAsync(dbDeviceModel, dbDeviceModel.FirmwareVersion)).ErrorResponseModel == null)
+                    {
+                        dbDeviceModel.ToBePatchedFromBackend = false;
+                        App.Database.SaveDBDeviceModelAsync(dbDeviceModel);
+                    }
+                }
+
+                foreach (var dbSonicModel in App.Database.GetAllDBSonicModelsByUserAndNotBackendActivated(userID).Where(x => !x.ToBeDeletedFromBackend))
+                {
+                    if ((await customerSonicService.ActivateCustomerSonicAsync(dbSonicModel)).ErrorResponseModel == null)
+                    {
+                        dbSonicModel.IsBackendActivated = true;
+                        App.Database.SaveDBSonicModelAsync(dbSonicModel);
+                    }
+                }
+
+                foreach (var dbSonicModel in App.Database.GetAllDBSonicModelsToDeletedByUserAsync(userID))
+                {
+                    if ((await customerSonicService.DeleteCustomerSonicAsync(dbSonicModel)).ErrorResponseModel == null)
+                        App.Database.DeleteDBSonicModelAsync(dbSonicModel);
+                }
+
+                var dbConsumptionEventModels = App.Database.GetAllDBConsumptionEventModelsByUserAndNotBackendSynchronisedAsync(userID);
+                if (dbConsumptionEventModels.Count > 0
+                    && (await DependencyService.Get<IConsumptionService>().PostConsumptionEventsAsync(dbConsumptionEventModels)).ErrorResponseMessage == null)
+                {
+                    foreach (var dbConsumptionEventModel in dbConsumptionEventModels)
+                    {
+                        dbConsumptionEventModel.IsBackendSynchronized = true;
+                        App.Database.SaveDBConsumptionEventModelAsync(dbConsumptionEventModel);
+                    }
+                }
+
+                var customerSonics = await customerSonicService.GetCustomerSonicsAsync();
+                foreach (var customerSonicModel in customerSonics.CustomerSonicModels ?? Enumerable.Empty<CustomerSonicModel>())
+                {
+                    if (App.Database.GetDBSonicModelBySonicIDAndUserAsync(userID, customerSonicModel.SonicID) != null)
+                        continue;
+
+                    App.Database.SaveDBSonicModelAsync(new DBSonicModel
+                    {
+                        UserID = userID,
+                        SonicID = customerSonicModel.SonicID,
+                        DeviceSerialNumber = customerSonicModel.DeviceSerialNumberActivation,
+                        FlavorCode = customerSonicModel.FlavorCode,
+                        StrengthCode = customerSonicModel.StrengthCode,
+                        UsageCode = customerSonicModel.UsageCode,
+                        ManufacturerID = customerSonicModel.ManufacturerID,
+                        Duration = customerSonicModel.Duration,
+                        MaxDuration = customerSonicModel.MaxDuration,
+                        StatusDate = customerSonicModel.StatusDate,
+                        IsFromBackend = true,
+                        IsBackendActivated = true
+                    });
+                }
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _isSynchronizing, 0);
+            }
+        }
+    }
+}

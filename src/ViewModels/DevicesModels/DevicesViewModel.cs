@@ -134,8 +134,13 @@ namespace Quavefen.ViewModels.DevicesModels
             {
                 InitBleDeviceCollectionViewModels();
             });
-            // On logout only the "deviceSavedInDB" and "logoutClicked" subscriptions are removed;
-            // "deviceDeleted" remains subscribed.
+            // BLEService sends this when it adds, finds or drops devices, from any thread.
+            MessagingCenter.Subscribe<BLEService>(this, "devicesListUpdated", sender =>
+            {
+                Device.BeginInvokeOnMainThread(InitBleDeviceCollectionViewModels);
+            });
+            // On logout the "deviceSavedInDB", "devicesListUpdated" and "logoutClicked"
+            // subscriptions are removed; "deviceDeleted" remains subscribed.
             MessagingCenter.Subscribe<SettingsViewModel>(this, "logoutClicked", sender =>
             {
                 UnsubscribeMessagingCenter();
@@ -150,6 +155,7 @@ namespace Quavefen.ViewModels.DevicesModels
         private void UnsubscribeMessagingCenter()
         {
             MessagingCenter.Unsubscribe<ScanDeviceViewModel>(this, "deviceSavedInDB");
+            MessagingCenter.Unsubscribe<BLEService>(this, "devicesListUpdated");
             MessagingCenter.Unsubscribe<SettingsViewModel>(this, "logoutClicked");
         }
 

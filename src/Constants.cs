@@ -26,6 +26,7 @@ namespace Quavefen
         public const string patchDeviceEndpoint = "customers/devices/patch";
         public static readonly string deleteDeviceEndpoint = apiBaseUrl + "customers/devices";
         public const string currentVersionEndpoint = "firmware/current";
+        public const string firmwareDownloadEndpoint = "firmware/";
 
         public const string getSonicEndpoint = "customers/sonics/";
         public const string activateSonicEndpoint = "customers/sonics/activate";

@@ -43,7 +43,7 @@ namespace Quavefen.Helpers
 
             using (var httpClient = new HttpClient { BaseAddress = new Uri(Constants.apiBaseUrl) })
             {
-                var bytes = await httpClient.GetByteArrayAsync(currentFirmware.Release);
+                var bytes = await httpClient.GetByteArrayAsync(Constants.firmwareDownloadEndpoint + currentFirmware.Version + ".zip");
                 Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                 File.WriteAllBytes(fileName, bytes);
             }

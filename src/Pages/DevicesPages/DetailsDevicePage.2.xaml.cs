@@ -466,9 +466,10 @@ namespace Quavefen.Pages.DevicesPages
 
         static Style StaticStyle(string key)
         {
-            // Throws if the key is missing from the application resources, so every style named on
-            // this page must be defined there before the page is built.
-            return (Style)Application.Current.Resources[key];
+            // TryGetValue also searches the style dictionary merged two levels down (the indexer
+            // looks only one level deep); a missing key gives no style.
+            Application.Current.Resources.TryGetValue(key, out var style);
+            return (Style)style;
         }
 
         static double ByIdiom(double phone, double tablet)

@@ -121,7 +121,7 @@ namespace Quavefen.Pages.ConnectDevicePages
                 }
                 else
                 {
-                    if (await Acr.UserDialogs.UserDialogs.Instance.ConfirmAsync(AppResources.AlertCameraPermissionDeniedTitle, AppResources.AlertCameraPermissionDeniedContent,
+                    if (await Acr.UserDialogs.UserDialogs.Instance.ConfirmAsync(AppResources.AlertCameraPermissionDeniedContent, AppResources.AlertCameraPermissionDeniedTitle,
                                             AppResources.AlertCameraPermissionDeniedTrue, AppResources.AlertCameraPermissionDeniedFalse, null))
                     {
                         AppInfo.ShowSettingsUI();

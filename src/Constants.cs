@@ -56,8 +56,8 @@ namespace Quavefen
         public const string endBrownDeviceSerialNumber = "BR";
         public const string initPacketFilename = "firmware.dat";
         public const string firmwarePacketFilename = "firmware.bin";
-        /// <summary>Total puff duration, in seconds, that one sonic holds.</summary>
-        public const int sonicDurationMax = 600;
+        /// <summary>Total puff duration, in milliseconds, that one sonic holds.</summary>
+        public const int sonicDurationMax = 600000;
         #endregion
 
         #region App

@@ -29,7 +29,7 @@ namespace Quavefen.Pages.DevicesPages
         /// </summary>
         void MenuBtnClicked(object sender, EventArgs e)
         {
-            (App.Current.MainPage as FlyoutPage).IsPresented = true;
+            (App.Current.MainPage as Xamarin.Forms.FlyoutPage).IsPresented = true;
         }
     }
 }

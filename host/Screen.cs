@@ -153,7 +153,7 @@ namespace Quavefen.Host
             bool Match(Line l, bool whole) => whole
                 ? string.Equals(l.Text.Trim(' ', '*', '[', ']'), text, StringComparison.OrdinalIgnoreCase)
                 : l.Text.Contains(text, StringComparison.OrdinalIgnoreCase);
-            return lines.FirstOrDefault(l => Match(l, true)) ?? lines.FirstOrDefault(l => Match(l, false));
+            return lines.FirstOrDefault(l => Match(l, true) && l.Element is Button) ?? lines.FirstOrDefault(l => Match(l, true)) ?? lines.FirstOrDefault(l => Match(l, false));
         }
 
         /// <summary>Taps the view showing this text, or the nearest one around it that takes taps.</summary>

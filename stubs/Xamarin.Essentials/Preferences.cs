@@ -57,25 +57,31 @@ namespace Xamarin.Essentials
     /// <summary>Records each version and build the app was started with, in a file of its own (Preferences.Clear leaves it).</summary>
     public static class VersionTracking
     {
-        static readonly bool firstLaunchEver;
+        static bool? firstLaunchEver;
 
-        static VersionTracking()
+        /// <summary>Starts tracking (the first use in a launch records it).</summary>
+        public static void Track() => _ = IsFirstLaunchEver;
+
+        public static bool IsFirstLaunchEver
         {
-            lock (Preferences.Gate)
+            get
             {
-                var seen = Preferences.Load("versiontracking");
-                firstLaunchEver = seen.Count == 0;
-                seen[AppInfo.VersionString + "." + AppInfo.BuildString] = DateTime.UtcNow.ToString("o");
-                Preferences.Save("versiontracking", seen);
+                lock (Preferences.Gate)
+                {
+                    if (firstLaunchEver == null)
+                    {
+                        var seen = Preferences.Load("versiontracking");
+                        firstLaunchEver = seen.Count == 0;
+                        seen[AppInfo.VersionString + "." + AppInfo.BuildString] = DateTime.UtcNow.ToString("o");
+                        Preferences.Save("versiontracking", seen);
+                    }
+                    return firstLaunchEver.Value;
+                }
             }
         }
 
-        /// <summary>Starts tracking (the first use of this class records the launch).</summary>
-        public static void Track()
-        {
-        }
-
-        public static bool IsFirstLaunchEver => firstLaunchEver;
+        /// <summary>Ends this launch, as closing the app would: the next use records a new one (tests).</summary>
+        public static void Relaunch() => firstLaunchEver = null;
     }
 
     /// <summary>The app's name and version, read from the entry assembly.</summary>

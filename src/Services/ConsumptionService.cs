@@ -104,8 +104,7 @@ namespace Quavefen.Services
                 try
                 {
                     // The exception is caught here and never reaches the retry wrapper, so network
-                    // failures are not retried. The caller gets a model whose ErrorResponseMessage
-                    // is still unset.
+                    // failures are not retried. The caller gets its message as ErrorResponseMessage.
                     GraphQLResponse<object> response = await graphQLClient.SendQueryAsync<object>(graphQLRequest);
 
                     if (response.Errors != null)
@@ -115,9 +114,10 @@ namespace Quavefen.Services
                     }
                     return postConsumptionEventsResponseModel;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     UserDialogs.Instance.ErrorToast(AppResources.ConsumptionEventsError, TimeSpan.FromMilliseconds(Constants.durationToast));
+                    postConsumptionEventsResponseModel.ErrorResponseMessage = e.Message;
                     return postConsumptionEventsResponseModel;
                 }
             });

@@ -76,8 +76,11 @@ namespace Quavefen.Host
             {
                 Label l => l.Text ?? l.FormattedText?.ToString(),
                 Button b => "[" + b.Text + "]" + (b.IsEnabled ? "" : " (disabled)"),
-                Entry e => $"[entry {inputs}] {e.Placeholder}: {(e.IsPassword ? new string('*', e.Text?.Length ?? 0) : e.Text)}",
+                Entry e => $"[entry {inputs}] {e.Placeholder}: {(e.IsPassword ? new string('*', e.Text?.Length ?? 0) : e.Text)}"
+                    + (e is Quavefen.Controls.CustomEntry { IsBorderErrorVisible: true } c ? " (error: " + c.ErrorText + ")" : ""),
                 Editor e => $"[editor {inputs}] {e.Placeholder}: {e.Text}",
+                WebView { Source: UrlWebViewSource u } => "[web page] " + u.Url,
+                Image { Source: FileImageSource f } => "(image " + f.File + ")",
                 Switch s => "[switch " + (s.IsToggled ? "on]" : "off]"),
                 ActivityIndicator { IsRunning: true } => "(busy)",
                 _ => null

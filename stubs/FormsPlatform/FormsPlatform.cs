@@ -154,9 +154,40 @@ namespace PhonePlatform
             {
                 p.IsPlatformEnabled = true;
                 p.SendAppearing();
+                foreach (var web in Descendants(p).OfType<WebView>())
+                    ShowWebView(web);
             });
             return true;
         }
+
+        static IEnumerable<Element> Descendants(Element element) => element.LogicalChildren.SelectMany(c => Enumerable.Prepend(Descendants(c), c));
+
+        /// <summary>
+        /// A web view's renderer: loads its address and each new one, raising Navigating then Navigated. There is no
+        /// web here: the load of the address (which the screen shows) is reported done.
+        /// </summary>
+        static void ShowWebView(WebView web)
+        {
+            if (web.GetValue(ShownProperty) != null)
+                return;
+            web.SetValue(ShownProperty, true);
+            void Load()
+            {
+                if (!(web.Source is UrlWebViewSource source) || string.IsNullOrEmpty(source.Url))
+                    return;
+                var controller = (IWebViewController)web;
+                controller.SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, source, source.Url));
+                Post(() => controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, source, source.Url, WebNavigationResult.Success)));
+            }
+            web.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == WebView.SourceProperty.PropertyName)
+                    Load();
+            };
+            Load();
+        }
+
+        static readonly BindableProperty ShownProperty = BindableProperty.CreateAttached("Shown", typeof(object), typeof(FormsPlatform), null);
 
         static void Collect(Page page, List<Page> pages)
         {

@@ -175,7 +175,6 @@ namespace Quavefen.Tests
         /// <summary>Launches the app installed before (a process's first launch is a fresh install) and waits for T.</summary>
         static T Launch<T>(bool loggedIn = false) where T : Page
         {
-            VersionTracking.Track();
             AppHarness.Launch(loggedIn: loggedIn);
             return AppHarness.WaitFor<T>();
         }

@@ -47,6 +47,8 @@ namespace Quavefen.Tests
         {
             FormsPlatform.Init();
             UserDialogs.Instance = new TextDialogs();
+            // An earlier launch is on record, so only a fresh install is a first launch.
+            VersionTracking.Track();
             VersionTracking.Relaunch();
             if (freshInstall)
                 File.Delete(Path.Combine(DataFolder, "versiontracking.json"));

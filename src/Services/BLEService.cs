@@ -384,6 +384,10 @@ namespace Quavefen.Services
                 }
             }
 
+            // Started without awaiting, like the consumption requests: it marks the devices with an
+            // older firmware once the back end answers.
+            _ = DevicesHelper.CheckFirmwareVersionDevicesAsync();
+
             // Sent once every connection, read and request step above has finished.
             MessagingCenter.Send<BLEService>(this, "devicesListUpdated");
         }

@@ -36,7 +36,12 @@ namespace Quavefen.Models
         public bool EnableSmartPhoneOutOfRrangeAlarm { get; set; }
         public bool EnableLostMemoryAlarm { get; set; }
         public string UserReadableFirmwareVersionString { get; set; }
-        public bool IsFirmwareUpdateAvailable { get; set; }
+        private bool _isFirmwareUpdateAvailable;
+        public bool IsFirmwareUpdateAvailable
+        {
+            get => _isFirmwareUpdateAvailable;
+            set => SetProperty(ref _isFirmwareUpdateAvailable, value);
+        }
         public GetCurrentFirmwareVersionDeviceResponse FirmwareVersionDeviceResponse { get; set; }
 
         #region Variables

@@ -344,6 +344,8 @@ namespace Quavefen.ViewModels.LoginModels
                     {
                         // The root page is replaced on the main thread because this runs after
                         // awaits.
+                        // Start BLE Service, as the launch screen does for a stored token
+                        BLEService.GetInstance();
                         Application.Current.MainPage = new MenuPage();
                     });
                 }

@@ -169,7 +169,25 @@ namespace PhonePlatform
                 Collect(flyout.Detail, pages);
             }
             else if (page is IPageContainer<Page> container)
+            {
+                if (page is NavigationPage navigation)
+                {
+                    ((INavigationPageController)navigation).PopRequested -= OnPopRequested;
+                    ((INavigationPageController)navigation).PopRequested += OnPopRequested;
+                }
                 Collect(container.CurrentPage, pages);
+            }
+        }
+
+        /// <summary>
+        /// A renderer ends a pop when its transition is done, later than the request: here on the next main-thread
+        /// step, so a second pop asked meanwhile waits for the first, as on the phone.
+        /// </summary>
+        static void OnPopRequested(object sender, NavigationRequestedEventArgs args)
+        {
+            var done = new TaskCompletionSource<bool>();
+            Post(() => done.SetResult(true));
+            args.Task = done.Task;
         }
 
         sealed class Timer

@@ -80,6 +80,7 @@ namespace Quavefen.Host
                 Editor e => $"[editor {inputs}] {e.Placeholder}: {e.Text}",
                 Switch s => "[switch " + (s.IsToggled ? "on]" : "off]"),
                 ActivityIndicator { IsRunning: true } => "(busy)",
+                Image { Source: FileImageSource image } => "(" + Path.GetFileNameWithoutExtension(image.File) + ")",
                 _ => null
             };
             if (!string.IsNullOrWhiteSpace(text))
@@ -151,7 +152,7 @@ namespace Quavefen.Host
         {
             var lines = Lines();
             bool Match(Line l, bool whole) => whole
-                ? string.Equals(l.Text.Trim(' ', '*', '[', ']'), text, StringComparison.OrdinalIgnoreCase)
+                ? string.Equals(l.Text.Trim(' ', '*', '[', ']', '(', ')'), text, StringComparison.OrdinalIgnoreCase)
                 : l.Text.Contains(text, StringComparison.OrdinalIgnoreCase);
             return lines.FirstOrDefault(l => Match(l, true) && l.Element is Button) ?? lines.FirstOrDefault(l => Match(l, true)) ?? lines.FirstOrDefault(l => Match(l, false));
         }

@@ -10,6 +10,11 @@ using Xamarin.Forms;
 
 FormsPlatform.Init();
 DependencyService.Register<IDeviceOrientationService, OrientationService>();
+// The phone keeps its Bluetooth bonds from one app launch to the next: those of earlier runs are restored here, saved at the end.
+var bonds = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "bonded-devices.txt");
+var bonded = File.Exists(bonds) ? File.ReadAllLines(bonds) : [];
+foreach (var device in Plugin.BLE.SimulatedRadio.Devices.Where(d => bonded.Contains(d.SerialNumber)))
+    device.Paired = true;
 var app = new App();
 app.SendStart();
 Pump(() => FormsPlatform.VisiblePages.Count > 0, TimeSpan.FromSeconds(5));
@@ -55,6 +60,7 @@ while (!FormsPlatform.QuitRequested)
     Print(command == "show" || seen != printed);
 }
 app.SendSleep();
+File.WriteAllLines(bonds, Plugin.BLE.SimulatedRadio.Devices.Where(d => d.Paired).Select(d => d.SerialNumber));
 
 // Runs the main thread until the screen has stayed the same for a moment, not loading unless a dialog waits (10 s at most).
 void Settle() => Pump(() =>

@@ -39,10 +39,15 @@ namespace PhonePlatform
 
         /// <summary>
         /// Makes the calling thread the main thread and sets up Forms as the phone's platform would (once; a later
-        /// call only makes its thread the main thread).
+        /// call, a new launch, only makes its thread the main thread and drops what the last launch left queued).
         /// </summary>
         public static void Init()
         {
+            lock (gate)
+            {
+                queue.Clear();
+                timers.Clear();
+            }
             main = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(new MainContext());
             Xamarin.Essentials.MainThread.IsMain = IsMainThread;
@@ -228,9 +233,18 @@ namespace PhonePlatform
             public Func<bool> Callback;
         }
 
+        /// <summary>The main thread of one launch: what a finished launch's work posts after it is dropped.</summary>
         sealed class MainContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state) => FormsPlatform.Post(() => d(state));
+            static MainContext current;
+
+            public MainContext() => current = this;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                if (current == this)
+                    FormsPlatform.Post(() => d(state));
+            }
 
             public override void Send(SendOrPostCallback d, object state)
             {

@@ -17,7 +17,6 @@ namespace Quavefen.Tests
 {
     public class AccountTests
     {
-        static readonly FieldInfo Ble = typeof(BLEService).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
 
         [Fact]
         public void OnboardingShowsItsItemsThenLogin()
@@ -154,9 +153,8 @@ namespace Quavefen.Tests
         [Fact]
         public void LogOutOnlyOnConfirm()
         {
-            Ble.SetValue(null, null);
             Launch<HomePage>(loggedIn: true);
-            var (menu, ble) = (Application.Current.MainPage, Ble.GetValue(null));
+            var (menu, ble) = (Application.Current.MainPage, AppHarness.BleService.GetValue(null));
             Assert.NotNull(ble);
             ((MenuPage)menu).Detail = new NavigationPage(new SettingsPage());
             var settings = AppHarness.WaitFor<SettingsPage>();
@@ -164,11 +162,11 @@ namespace Quavefen.Tests
             AppHarness.Answer(R.AlertLogout, R.AlertLogoutFalse);
             AppHarness.Pump(() => false, 1);
             Assert.Same(menu, Application.Current.MainPage);
-            Assert.Same(ble, Ble.GetValue(null));
+            Assert.Same(ble, AppHarness.BleService.GetValue(null));
             Tap(settings, R.LogoutBtn);
             AppHarness.Answer(R.AlertLogout, R.AlertLogoutTrue);
             AppHarness.WaitFor<LoginPage>();
-            Assert.Null(Ble.GetValue(null));
+            Assert.Null(AppHarness.BleService.GetValue(null));
             Assert.Equal("", Preferences.Get("bearerToken", "") + Preferences.Get("userID", ""));
         }
 

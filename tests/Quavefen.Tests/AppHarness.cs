@@ -1,10 +1,13 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Acr.UserDialogs;
 using ApiServer;
 using Microsoft.AspNetCore.Builder;
 using PhonePlatform;
+using Plugin.BLE;
+using Quavefen.Models;
 using Quavefen.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -45,6 +48,12 @@ namespace Quavefen.Tests
         /// </summary>
         public static App Launch(bool freshInstall = false, bool loggedIn = false)
         {
+            // A new process: the last launch's BLE service is gone.
+            if (BleService.GetValue(null) is BLEService old)
+            {
+                old.UnsubscribeAllEvents();
+                old.DisposeCurrentInstance();
+            }
             FormsPlatform.Init();
             UserDialogs.Instance = new TextDialogs();
             // An earlier launch is on record, so only a fresh install is a first launch.
@@ -61,6 +70,27 @@ namespace Quavefen.Tests
             Pump(() => FormsPlatform.VisiblePages.Count > 0);
             MessagingCenter.Send<object>(new object(), "LaunchscreenPageLoaded");
             return app;
+        }
+
+        public static readonly FieldInfo BleService = typeof(BLEService).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+
+        /// <summary>
+        /// The sample radio, no row in the app's database, nothing of the seed user's on the back end
+        /// but its account.
+        /// </summary>
+        public static void Reset()
+        {
+            SimulatedRadio.Reset();
+            new DatabaseService();
+            using (var db = new SQLite.SQLiteConnection(Constants.databasePath, Constants.flags))
+                foreach (var type in new[] { typeof(DBDeviceModel), typeof(DBSonicModel), typeof(DBConsumptionEventModel) })
+                    db.DeleteAll(db.GetMapping(type));
+            lock (Store.Sync)
+            {
+                Store.Devices.RemoveAll(d => d.CustomerID == "1");
+                Store.Pods.RemoveAll(p => p.UserID == 1);
+                Store.ConsumptionEvents.RemoveAll(e => e.UserID == 1);
+            }
         }
 
         public static void LogIn(string email, string password)

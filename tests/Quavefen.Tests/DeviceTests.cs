@@ -26,9 +26,9 @@ namespace Quavefen.Tests
     {
         const string Brown = "QF2611001", Blue = "QF2611002", Foreign = "QF000000099BL";
 
-        public DeviceTests() => Reset();
+        public DeviceTests() => AppHarness.Reset();
 
-        public void Dispose() => Reset();
+        public void Dispose() => AppHarness.Reset();
 
         [Fact]
         public void ListAfterLoginShowsBackEndAndStoredDevicesAndRefreshReconnects()
@@ -221,24 +221,5 @@ namespace Quavefen.Tests
         // The visible label texts, in order.
         static List<string> Texts(Element element) => element.LogicalChildren.Where(c => c is not VisualElement { IsVisible: false })
             .SelectMany(c => (c is Label { Text.Length: > 0 } l ? new[] { l.Text } : new string[0]).Concat(Texts(c))).ToList();
-
-        // No BLE service, the sample radio, nothing stored or on the back end for the seed user; not a first launch.
-        static void Reset()
-        {
-            if (typeof(BLEService).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) is BLEService old)
-            {
-                old.UnsubscribeAllEvents();
-                old.DisposeCurrentInstance();
-            }
-            SimulatedRadio.Reset();
-            new DatabaseService();
-            using (var db = new SQLiteConnection(Constants.databasePath, Constants.flags))
-                foreach (var table in new[] { "DBDeviceModel", "DBSonicModel", "DBConsumptionEventModel" })
-                    db.Execute("DELETE FROM " + table + " WHERE UserID IN (1, 2)");
-            lock (AppHarness.Store.Sync)
-                AppHarness.Store.Devices.RemoveAll(d => d.CustomerID == "1");
-            VersionTracking.Relaunch();
-            VersionTracking.Track();
-        }
     }
 }

@@ -135,21 +135,9 @@ namespace Quavefen.Tests
         /// <summary>No BLE service, download, stored or registered device; not a first launch.</summary>
         static void Reset()
         {
-            if (typeof(BLEService).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) is BLEService old)
-            {
-                old.UnsubscribeAllEvents();
-                old.DisposeCurrentInstance();
-            }
-            SimulatedRadio.Reset();
+            AppHarness.Reset();
             Directory.CreateDirectory(Path.GetDirectoryName(Zip));
             File.Delete(Zip);
-            new DatabaseService();
-            using (var db = new SQLiteConnection(Constants.databasePath, Constants.flags))
-                db.Execute("DELETE FROM DBDeviceModel WHERE UserID = 1");
-            lock (AppHarness.Store.Sync)
-                AppHarness.Store.Devices.RemoveAll(d => d.CustomerID == "1");
-            VersionTracking.Relaunch();
-            VersionTracking.Track();
         }
     }
 }

@@ -21,23 +21,10 @@ namespace Quavefen.Tests
         /// <summary>User 1 on a new phone (new BLE service, no rows); the sample device is the user's on the back end when asked.</summary>
         static void Start(bool withDevice = false)
         {
-            typeof(BLEService).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            SimulatedRadio.Reset();
-            using (var db = new SQLite.SQLiteConnection(Constants.databasePath))
-                foreach (var type in new[] { typeof(DBDeviceModel), typeof(DBSonicModel), typeof(DBConsumptionEventModel) })
-                {
-                    db.CreateTable(type);
-                    db.DeleteAll(db.GetMapping(type));
-                }
-            lock (Store.Sync)
-            {
-                Store.Pods.RemoveAll(p => p.UserID == 1);
-                Store.ConsumptionEvents.RemoveAll(e => e.UserID == 1);
-                Store.Devices.RemoveAll(d => d.CustomerID == "1");
-                if (withDevice)
+            AppHarness.Reset();
+            if (withDevice)
+                lock (Store.Sync)
                     Store.Devices.Add(new CustomerDevice { SerialNumber = Serial, CustomerID = "1", Uuid = SimulatedRadio.Devices[0].Id.ToString(), FirmwareVersion = "1.2.0", SKU = "BR" });
-            }
-            Xamarin.Essentials.VersionTracking.Track();
             Launch(loggedIn: true);
             WaitFor<HomePage>();
         }

@@ -80,7 +80,6 @@ namespace Quavefen.Host
                     + (e is Quavefen.Controls.CustomEntry { IsBorderErrorVisible: true } c ? " (error: " + c.ErrorText + ")" : ""),
                 Editor e => $"[editor {inputs}] {e.Placeholder}: {e.Text}",
                 WebView { Source: UrlWebViewSource u } => "[web page] " + u.Url,
-                Image { Source: FileImageSource f } => "(image " + f.File + ")",
                 Switch s => "[switch " + (s.IsToggled ? "on]" : "off]"),
                 ActivityIndicator { IsRunning: true } => "(busy)",
                 Image { Source: FileImageSource image } => "(" + Path.GetFileNameWithoutExtension(image.File) + ")",

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Quavefen.Services;
@@ -18,41 +19,52 @@ namespace Quavefen.Helpers
         public static event EventHandler<DownloadEventArgs> FirmwareDownloaded;
 
         /// <summary>
-        /// Asks the back end for the current firmware, marks each device with an older version and
-        /// downloads the release zip to LocalApplicationData/{Version}/{Version}.zip.
+        /// Asks the back end for the current firmware, downloads its release zip to
+        /// LocalApplicationData/{Version}/{Version}.zip when a device has an older version, then marks
+        /// those devices. Without the back end, nothing changes.
         /// </summary>
         public static async Task CheckFirmwareVersionDevicesAsync()
         {
-            var currentFirmware = await DependencyService.Get<ICustomerDeviceService>().GetCurrentFirmwareVersionDeviceAsync();
-            if (currentFirmware?.Version == null)
-                return;
-
-            bool isUpdateAvailable = false;
-            foreach (var bleDeviceModel in BLEService.GetInstance().BLEDeviceModels)
+            var bleDeviceModels = BLEService.GetInstance().BLEDeviceModels;
+            try
             {
-                bleDeviceModel.FirmwareVersionDeviceResponse = currentFirmware;
-                bleDeviceModel.IsFirmwareUpdateAvailable = bleDeviceModel.FirmwareVersion != null
-                    && ParseVersion(bleDeviceModel.FirmwareVersion) < ParseVersion(currentFirmware.Version);
-                isUpdateAvailable |= bleDeviceModel.IsFirmwareUpdateAvailable;
+                var currentFirmware = await DependencyService.Get<ICustomerDeviceService>().GetCurrentFirmwareVersionDeviceAsync();
+                if (currentFirmware?.Version == null)
+                    return;
+
+                var outdatedDevices = bleDeviceModels.Where(x => IsOlder(x.FirmwareVersion, currentFirmware.Version)).ToList();
+                string fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    currentFirmware.Version, currentFirmware.Version + ".zip");
+                if (outdatedDevices.Count > 0 && !File.Exists(fileName))
+                {
+                    using (var httpClient = new HttpClient { BaseAddress = new Uri(Constants.apiBaseUrl) })
+                    {
+                        var bytes = await httpClient.GetByteArrayAsync(Constants.firmwareDownloadEndpoint + currentFirmware.Version + ".zip");
+                        Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                        File.WriteAllBytes(fileName, bytes);
+                    }
+                    FirmwareDownloaded?.Invoke(null, new DownloadEventArgs(true));
+                }
+
+                foreach (var bleDeviceModel in bleDeviceModels)
+                {
+                    bleDeviceModel.FirmwareVersionDeviceResponse = currentFirmware;
+                    bleDeviceModel.IsFirmwareUpdateAvailable = outdatedDevices.Contains(bleDeviceModel);
+                }
             }
-
-            string fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                currentFirmware.Version, currentFirmware.Version + ".zip");
-            if (!isUpdateAvailable || File.Exists(fileName))
-                return;
-
-            using (var httpClient = new HttpClient { BaseAddress = new Uri(Constants.apiBaseUrl) })
+            catch (HttpRequestException)
             {
-                var bytes = await httpClient.GetByteArrayAsync(Constants.firmwareDownloadEndpoint + currentFirmware.Version + ".zip");
-                Directory.CreateDirectory(Path.GetDirectoryName(fileName));
-                File.WriteAllBytes(fileName, bytes);
             }
-            FirmwareDownloaded?.Invoke(null, new DownloadEventArgs(true));
         }
 
-        private static Version ParseVersion(string version)
+        /// <summary>
+        /// Whether a device's version is older than the back end's; an unknown version is not.
+        /// </summary>
+        private static bool IsOlder(string version, string currentVersion)
         {
-            return Version.TryParse(version.TrimStart('v', 'V'), out var parsed) ? parsed : new Version();
+            return Version.TryParse(version?.TrimStart('v', 'V'), out var parsed)
+                && Version.TryParse(currentVersion.TrimStart('v', 'V'), out var current)
+                && parsed < current;
         }
     }
 }

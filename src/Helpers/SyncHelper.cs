@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Quavefen.Models;
 using Quavefen.Services;
@@ -15,88 +14,88 @@ namespace Quavefen.Helpers
     public static class SyncHelper
     {
         /// <summary>
-        /// 1 while a synchronization runs, so timer ticks never overlap.
+        /// The synchronization that runs, if any: a call meanwhile joins it, so timer ticks never
+        /// overlap.
         /// </summary>
-        private static int _isSynchronizing;
+        private static Task _synchronizing = Task.CompletedTask;
 
-        public static async Task SynchronizeAsync()
+        public static Task SynchronizeAsync()
         {
-            if (!int.TryParse(Preferences.Get("userID", string.Empty), out int userID)
-                || Interlocked.Exchange(ref _isSynchronizing, 1) == 1)
+            if (_synchronizing.IsCompleted)
+                _synchronizing = SendPendingChangesAsync();
+            return _synchronizing;
+        }
+
+        private static async Task SendPendingChangesAsync()
+        {
+            if (!int.TryParse(Preferences.Get("userID", string.Empty), out int userID))
                 return;
 
-            try
+            var customerDeviceService = DependencyService.Get<ICustomerDeviceService>();
+            var customerSonicService = DependencyService.Get<ICustomerSonicService>();
+
+            foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToDeletedByUserAsync(userID))
             {
-                var customerDeviceService = DependencyService.Get<ICustomerDeviceService>();
-                var customerSonicService = DependencyService.Get<ICustomerSonicService>();
+                if ((await customerDeviceService.DeleteCustomerDeviceAsync(dbDeviceModel)).ErrorResponseModel == null)
+                    App.Database.DeleteDBDeviceModelAsync(dbDeviceModel);
+            }
 
-                foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToDeletedByUserAsync(userID))
+            foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToPatchedByUserAsync(userID))
+            {
+                if ((await customerDeviceService.PatchCustomerDeviceAsync(dbDeviceModel, dbDeviceModel.FirmwareVersion)).ErrorResponseModel == null)
                 {
-                    if ((await customerDeviceService.DeleteCustomerDeviceAsync(dbDeviceModel)).ErrorResponseModel == null)
-                        App.Database.DeleteDBDeviceModelAsync(dbDeviceModel);
-                }
-
-                foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToPatchedByUserAsync(userID))
-                {
-                    if ((await customerDeviceService.PatchCustomerDeviceAsync(dbDeviceModel, dbDeviceModel.FirmwareVersion)).ErrorResponseModel == null)
-                    {
-                        dbDeviceModel.ToBePatchedFromBackend = false;
-                        App.Database.SaveDBDeviceModelAsync(dbDeviceModel);
-                    }
-                }
-
-                foreach (var dbSonicModel in App.Database.GetAllDBSonicModelsByUserAndNotBackendActivated(userID).Where(x => !x.ToBeDeletedFromBackend))
-                {
-                    if ((await customerSonicService.ActivateCustomerSonicAsync(dbSonicModel)).ErrorResponseModel == null)
-                    {
-                        dbSonicModel.IsBackendActivated = true;
-                        App.Database.SaveDBSonicModelAsync(dbSonicModel);
-                    }
-                }
-
-                foreach (var dbSonicModel in App.Database.GetAllDBSonicModelsToDeletedByUserAsync(userID))
-                {
-                    if ((await customerSonicService.DeleteCustomerSonicAsync(dbSonicModel)).ErrorResponseModel == null)
-                        App.Database.DeleteDBSonicModelAsync(dbSonicModel);
-                }
-
-                var dbConsumptionEventModels = App.Database.GetAllDBConsumptionEventModelsByUserAndNotBackendSynchronisedAsync(userID);
-                if (dbConsumptionEventModels.Count > 0
-                    && (await DependencyService.Get<IConsumptionService>().PostConsumptionEventsAsync(dbConsumptionEventModels)).ErrorResponseMessage == null)
-                {
-                    foreach (var dbConsumptionEventModel in dbConsumptionEventModels)
-                    {
-                        dbConsumptionEventModel.IsBackendSynchronized = true;
-                        App.Database.SaveDBConsumptionEventModelAsync(dbConsumptionEventModel);
-                    }
-                }
-
-                var customerSonics = await customerSonicService.GetCustomerSonicsAsync();
-                foreach (var customerSonicModel in customerSonics.CustomerSonicModels ?? Enumerable.Empty<CustomerSonicModel>())
-                {
-                    if (App.Database.GetDBSonicModelBySonicIDAndUserAsync(userID, customerSonicModel.SonicID) != null)
-                        continue;
-
-                    App.Database.SaveDBSonicModelAsync(new DBSonicModel
-                    {
-                        UserID = userID,
-                        SonicID = customerSonicModel.SonicID,
-                        DeviceSerialNumber = customerSonicModel.DeviceSerialNumberActivation,
-                        FlavorCode = customerSonicModel.FlavorCode,
-                        StrengthCode = customerSonicModel.StrengthCode,
-                        UsageCode = customerSonicModel.UsageCode,
-                        ManufacturerID = customerSonicModel.ManufacturerID,
-                        Duration = customerSonicModel.Duration,
-                        MaxDuration = customerSonicModel.MaxDuration,
-                        StatusDate = customerSonicModel.StatusDate,
-                        IsFromBackend = true,
-                        IsBackendActivated = true
-                    });
+                    dbDeviceModel.ToBePatchedFromBackend = false;
+                    App.Database.SaveDBDeviceModelAsync(dbDeviceModel);
                 }
             }
-            finally
+
+            foreach (var dbSonicModel in App.Database.GetAllDBSonicModelsByUserAndNotBackendActivated(userID).Where(x => !x.ToBeDeletedFromBackend))
             {
-                Interlocked.Exchange(ref _isSynchronizing, 0);
+                if ((await customerSonicService.ActivateCustomerSonicAsync(dbSonicModel)).ErrorResponseModel == null)
+                {
+                    dbSonicModel.IsBackendActivated = true;
+                    App.Database.SaveDBSonicModelAsync(dbSonicModel);
+                }
+            }
+
+            foreach (var dbSonicModel in App.Database.GetAllDBSonicModelsToDeletedByUserAsync(userID))
+            {
+                if ((await customerSonicService.DeleteCustomerSonicAsync(dbSonicModel)).ErrorResponseModel == null)
+                    App.Database.DeleteDBSonicModelAsync(dbSonicModel);
+            }
+
+            var dbConsumptionEventModels = App.Database.GetAllDBConsumptionEventModelsByUserAndNotBackendSynchronisedAsync(userID);
+            if (dbConsumptionEventModels.Count > 0
+                && (await DependencyService.Get<IConsumptionService>().PostConsumptionEventsAsync(dbConsumptionEventModels)).ErrorResponseMessage == null)
+            {
+                foreach (var dbConsumptionEventModel in dbConsumptionEventModels)
+                {
+                    dbConsumptionEventModel.IsBackendSynchronized = true;
+                    App.Database.SaveDBConsumptionEventModelAsync(dbConsumptionEventModel);
+                }
+            }
+
+            var customerSonics = await customerSonicService.GetCustomerSonicsAsync();
+            foreach (var customerSonicModel in customerSonics.CustomerSonicModels ?? Enumerable.Empty<CustomerSonicModel>())
+            {
+                if (App.Database.GetDBSonicModelBySonicIDAndUserAsync(userID, customerSonicModel.SonicID) != null)
+                    continue;
+
+                App.Database.SaveDBSonicModelAsync(new DBSonicModel
+                {
+                    UserID = userID,
+                    SonicID = customerSonicModel.SonicID,
+                    DeviceSerialNumber = customerSonicModel.DeviceSerialNumberActivation,
+                    FlavorCode = customerSonicModel.FlavorCode,
+                    StrengthCode = customerSonicModel.StrengthCode,
+                    UsageCode = customerSonicModel.UsageCode,
+                    ManufacturerID = customerSonicModel.ManufacturerID,
+                    Duration = customerSonicModel.Duration,
+                    MaxDuration = customerSonicModel.MaxDuration,
+                    StatusDate = customerSonicModel.StatusDate,
+                    IsFromBackend = true,
+                    IsBackendActivated = true
+                });
             }
         }
     }

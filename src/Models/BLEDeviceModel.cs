@@ -10,6 +10,7 @@
 //   6e400002-… puff request, write: 0x01 asks for every puff recorded with the inserted sonic.
 //   6e400003-… puff event, notify, one per puff: [0..3] start (Unix seconds), [4..5] duration (ms).
 using System;
+using Quavefen.Helpers;
 using Quavefen.Services;
 using Plugin.BluetoothLE;
 using System.Collections.Generic;
@@ -408,7 +409,7 @@ namespace Quavefen.Models
         {
             List<DBConsumptionEventModel> events = App.Database.GetDBConsumptionEventModelsBySonicIDAsync(dbSonicModel.SonicID);
             dbSonicModel.PuffConsumed = events.Count;
-            dbSonicModel.LiquidConsumed = Math.Min(100, events.Sum(item => item.Duration) * 100 / Constants.sonicDurationMax);
+            dbSonicModel.LiquidConsumed = UtilHelper.LimitToRange(events.Sum(item => item.Duration) * 100 / Constants.sonicDurationMax, 0, 100);
         }
 
         /// <summary>

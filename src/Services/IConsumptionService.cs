@@ -11,8 +11,6 @@ namespace Quavefen.Services
     {
         Task<PostConsumptionEventsResponseModel> PostConsumptionEventsAsync(List<DBConsumptionEventModel> dbConsumptionEventModels);
 
-        Task<PostConsumptionEventsResponseModel> PostConsumptionEventAsync(DBConsumptionEventModel dbConsumptionEventModel);
-
         Task<ConsumptionEventListResponseModel> GetConsumptionEventsByDeviceAsync(string deviceSerialNumber, string timestampStart, string timestampEnd);
     }
 }

@@ -66,12 +66,21 @@ namespace Lottie.Forms
             var length = Length(Animation);
             Task.Delay(length).ContinueWith(_ => Device.BeginInvokeOnMainThread(() =>
             {
-                if (run == _run)
+                if (run == _run && IsInCurrentApp())
                     OnFinishedAnimation?.Invoke(this, EventArgs.Empty);
             }));
         }
 
         public void StopAnimation() => ++_run;
+
+        /// <summary>A view left behind by an app that is gone is drawn no more, so its animation never ends.</summary>
+        bool IsInCurrentApp()
+        {
+            Element root = this;
+            while (root.Parent != null)
+                root = root.Parent;
+            return root == Application.Current;
+        }
 
         static TimeSpan Length(string animation)
         {

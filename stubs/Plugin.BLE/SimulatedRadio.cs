@@ -199,7 +199,14 @@ namespace Plugin.BLE
         /// <summary>The code printed on the device, which the app scans: serial, '-', SKU.</summary>
         public string LabelCode => SerialNumber + "-" + Sku;
 
-        public Guid Id => new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(SerialNumber)));
+        public Guid Id
+        {
+            get
+            {
+                using (var md5 = MD5.Create())
+                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(SerialNumber)));
+            }
+        }
         public string Name => SerialNumber;
         public DeviceState State { get; internal set; }
 

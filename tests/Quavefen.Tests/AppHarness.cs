@@ -81,10 +81,12 @@ namespace Quavefen.Tests
         public static void Reset()
         {
             SimulatedRadio.Reset();
-            new DatabaseService();
             using (var db = new SQLite.SQLiteConnection(Constants.databasePath, Constants.flags))
                 foreach (var type in new[] { typeof(DBDeviceModel), typeof(DBSonicModel), typeof(DBConsumptionEventModel) })
+                {
+                    db.CreateTable(type);
                     db.DeleteAll(db.GetMapping(type));
+                }
             lock (Store.Sync)
             {
                 Store.Devices.RemoveAll(d => d.CustomerID == "1");

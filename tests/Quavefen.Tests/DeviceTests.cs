@@ -165,7 +165,7 @@ namespace Quavefen.Tests
 
         static SimulatedDevice Sim(string serial) => SimulatedRadio.Devices.First(d => d.SerialNumber == serial);
 
-        static DBDeviceModel Stored(string serial) => new DatabaseService().GetDBDeviceModelBySerialNumberAndUserAsync(1, serial);
+        static DBDeviceModel Stored(string serial) => App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(1, serial);
 
         static void BackEnd(string serial, string sku)
         {

@@ -7,9 +7,13 @@ using Xamarin.Forms;
 
 namespace Quavefen.Tests
 {
-    public class ServiceTests
+    public class ServiceTests : IDisposable
     {
         static ApiServer.ApiStore Store => AppHarness.Store;
+
+        public ServiceTests() => AppHarness.Reset();
+
+        public void Dispose() => AppHarness.Reset();
 
         static T Run<T>(Task<T> task)
         {
@@ -126,34 +130,18 @@ namespace Quavefen.Tests
             App.Database.SaveDBSonicModelAsync(new DBSonicModel { UserID = 1, SonicID = "S-722", IsBackendActivated = true, ToBeDeletedFromBackend = true });
             App.Database.SaveDBConsumptionEventModelAsync(new DBConsumptionEventModel { UserID = 1, SonicID = "S-721", Timestamp = "1700000000", Duration = 800 });
 
-            // A sync the app's timer started makes a call return at once: call until the events went.
-            Task sync = Task.CompletedTask;
-            bool sent() => App.Database.GetDBConsumptionEventModelsBySonicIDAsync("S-721").Single().IsBackendSynchronized;
-            AppHarness.Pump(() => sync.IsCompleted && (sync.IsFaulted || sent() || (sync = SyncHelper.SynchronizeAsync()) == null), 30);
+            var sync = SyncHelper.SynchronizeAsync();
+            Assert.True(AppHarness.Pump(() => sync.IsCompleted, 30));
             Assert.Null(sync.Exception);
 
             Assert.Null(App.Database.GetDBDeviceModelBySerialNumberAsync(gone));
             Assert.False(App.Database.GetDBDeviceModelBySerialNumberAsync(kept).ToBePatchedFromBackend);
             Assert.True(App.Database.GetDBSonicModelBySonicIDAsync("S-721").IsBackendActivated);
             Assert.Null(App.Database.GetDBSonicModelBySonicIDAsync("S-722"));
-            Assert.True(sent());
+            Assert.True(App.Database.GetDBConsumptionEventModelsBySonicIDAsync("S-721").Single().IsBackendSynchronized);
             Assert.Equal(("1.2.0", false), (Store.Devices.Single(d => d.SerialNumber == kept).FirmwareVersion, Store.Devices.Any(d => d.SerialNumber == gone)));
             Assert.Equal((kept, false), (Store.Pods.Single(p => p.PodId == "S-721").DeviceSnActivation, Store.Pods.Any(p => p.PodId == "S-722")));
             Assert.Contains(Store.ConsumptionEvents, e => e.PodId == "S-721" && e.Timestamp == 1700000000 && e.Duration == 800);
-
-            // Leave no rows for the other tests' pages.
-            using (var db = new SQLite.SQLiteConnection(Constants.databasePath))
-            {
-                db.Execute("DELETE FROM DBDeviceModel WHERE SerialNumber = ?", kept);
-                db.Execute("DELETE FROM DBSonicModel WHERE SonicID = ?", "S-721");
-                db.Execute("DELETE FROM DBConsumptionEventModel WHERE SonicID = ?", "S-721");
-            }
-            lock (Store.Sync)
-            {
-                Store.Devices.RemoveAll(d => d.SerialNumber == kept);
-                Store.Pods.RemoveAll(p => p.PodId == "S-721");
-                Store.ConsumptionEvents.RemoveAll(e => e.PodId == "S-721");
-            }
         }
     }
 }

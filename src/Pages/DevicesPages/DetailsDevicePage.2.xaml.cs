@@ -466,9 +466,11 @@ namespace Quavefen.Pages.DevicesPages
 
         static Style StaticStyle(string key)
         {
-            // TryGetValue also searches the style dictionary merged two levels down (the indexer
-            // looks only one level deep); a missing key gives no style.
-            Application.Current.Resources.TryGetValue(key, out var style);
+            // Throws if the key is missing from the application resources, so every style named on
+            // this page must be defined there before the page is built. TryGetValue also searches
+            // the style dictionary merged two levels down; the indexer looks only one level deep.
+            if (!Application.Current.Resources.TryGetValue(key, out var style))
+                throw new System.Collections.Generic.KeyNotFoundException(key);
             return (Style)style;
         }
 

@@ -120,6 +120,19 @@ namespace Quavefen.Tests
             Dialogs.Open.Answer(button);
         }
 
+        /// <summary>The visible label and button texts of a page, in order.</summary>
+        public static List<string> Texts(Element element)
+        {
+            var texts = new List<string>();
+            foreach (var child in element.LogicalChildren.Where(c => c is not VisualElement { IsVisible: false }))
+            {
+                if (((child as Label)?.Text ?? (child as Button)?.Text) is { Length: > 0 } text)
+                    texts.Add(text);
+                texts.AddRange(Texts(child));
+            }
+            return texts;
+        }
+
         sealed class LocationOn : IDeviceOrientationService
         {
             public bool IsLocationServiceEnabled() => true;

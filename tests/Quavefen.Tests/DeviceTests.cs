@@ -60,8 +60,8 @@ namespace Quavefen.Tests
         public void DetailsAndSettingsShowTheDevice()
         {
             var details = Details(StartWith(Brown, "BR"), Brown);
-            Assert.Equal(new[] { Brown, "Connected", "64 %", "2 %", "Flavor", "Spearmint", "Strength", "11.0 mg", "Consumed", "8 inhalations" }, Texts(details));
-            Assert.Superset(new HashSet<string> { Brown, "1.2.0", "2.0", "Example Devices", Sim(Brown).Id.ToString() }, Texts(Settings(details)).ToHashSet());
+            Assert.Equal(new[] { Brown, "Connected", "64 %", "2 %", "Flavor", "Spearmint", "Strength", "11.0 mg", "Consumed", "8 inhalations" }, AppHarness.Texts(details));
+            Assert.Superset(new HashSet<string> { Brown, "1.2.0", "2.0", "Example Devices", Sim(Brown).Id.ToString() }, AppHarness.Texts(Settings(details)).ToHashSet());
         }
 
         [Fact]
@@ -217,9 +217,5 @@ namespace Quavefen.Tests
             Assert.True(Pump(() => scan.IsDeviceConnected));
             scan.FinishCommand.Execute(null);
         }
-
-        // The visible label texts, in order.
-        static List<string> Texts(Element element) => element.LogicalChildren.Where(c => c is not VisualElement { IsVisible: false })
-            .SelectMany(c => (c is Label { Text.Length: > 0 } l ? new[] { l.Text } : new string[0]).Concat(Texts(c))).ToList();
     }
 }

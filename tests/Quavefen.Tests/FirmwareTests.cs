@@ -28,11 +28,11 @@ namespace Quavefen.Tests
         {
             var blue = Start();
             var settings = new SettingsDevicePage(blue);
-            Assert.DoesNotContain("Update", Texts(settings));
+            Assert.DoesNotContain("Update", AppHarness.Texts(settings));
             Assert.True(Pump(() => blue.IsFirmwareUpdateAvailable && File.Exists(Zip)));
             Assert.Equal(AppHarness.Store.FirmwareMD5, UtilHelper.CalculateMD5(Zip));
-            Assert.Equal(new[] { "Firmware version", "1", "1.1.0" }, Texts(settings).SkipWhile(t => t != "Firmware version").Take(3));
-            Assert.Contains("Update", Texts(settings));
+            Assert.Equal(new[] { "Firmware version", "1", "1.1.0" }, AppHarness.Texts(settings).SkipWhile(t => t != "Firmware version").Take(3));
+            Assert.Contains("Update", AppHarness.Texts(settings));
         }
 
         [Fact]
@@ -40,7 +40,7 @@ namespace Quavefen.Tests
         {
             Assert.Equal(new[] { "Firmware version", "1.1.0", "New firmware version", "1.2.0", "Size",
                 AppHarness.Store.FirmwareZip.Length.ToString(), "Changes", "Steadier puff detection.\nLonger battery life." },
-                Texts(OpenUpdate()).Skip(1).Take(8));
+                AppHarness.Texts(OpenUpdate()).Skip(1).Take(8));
         }
 
         [Fact]
@@ -117,19 +117,6 @@ namespace Quavefen.Tests
             ((DetailsDeviceViewModel)navigation.CurrentPage.BindingContext).SettingsDeviceCommand.Execute(null);
             ((SettingsDeviceViewModel)navigation.CurrentPage.BindingContext).UpdateDeviceCommand.Execute(null);
             return AppHarness.WaitFor<UpdateDevicePage>();
-        }
-
-        /// <summary>The visible label and button texts of a page, in order.</summary>
-        static List<string> Texts(Element element)
-        {
-            var texts = new List<string>();
-            foreach (var child in element.LogicalChildren.Where(c => c is not VisualElement { IsVisible: false }))
-            {
-                if (((child as Label)?.Text ?? (child as Button)?.Text) is { Length: > 0 } text)
-                    texts.Add(text);
-                texts.AddRange(Texts(child));
-            }
-            return texts;
         }
 
         /// <summary>No BLE service, download, stored or registered device; not a first launch.</summary>

@@ -337,14 +337,20 @@ namespace Quavefen.Models
         }
 
         /// <summary>
-        /// Asks the device for its recorded puffs; they arrive as puff events (see ReadData).
+        /// Asks the device for its recorded puffs; they arrive as puff events (see ReadData). Then
+        /// hands on to the next device that the start-up sync left queued in DevicesToRequest.
         /// </summary>
         public async Task RequestPuffData()
         {
-            if (_puffRequestCharacteristic == null || !IsConnected)
-                return;
+            if (_puffRequestCharacteristic != null && IsConnected)
+                await _bleService.WriteValue(_puffRequestCharacteristic, new byte[] { 0x01 });
 
-            await _bleService.WriteValue(_puffRequestCharacteristic, new byte[] { 0x01 });
+            BLEDeviceModel next = _bleService.DevicesToRequest.FirstOrDefault();
+            if (next != null)
+            {
+                _bleService.DevicesToRequest.Remove(next);
+                await next.RequestPuffData();
+            }
         }
 
         public void UnsubscribeEvents()

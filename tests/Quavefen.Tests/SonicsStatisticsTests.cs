@@ -16,15 +16,23 @@ namespace Quavefen.Tests
 {
     public class SonicsStatisticsTests
     {
-        const string Pod = "P26A00451", Serial = "QF2611001";
+        const string Pod = "P26A00451", SecondPod = "P26B00452", Serial = "QF2611001";
 
-        /// <summary>User 1 on a new phone (new BLE service, no rows); the sample device is the user's on the back end when asked.</summary>
+        /// <summary>
+        /// User 1 on a new phone (new BLE service, no rows); when asked, both sample devices are the user's
+        /// on the back end, bonded, and the second holds a sonic with one puff too.
+        /// </summary>
         static void Start(bool withDevice = false)
         {
             AppHarness.Reset();
             if (withDevice)
+            {
+                SimulatedRadio.Devices[1].Paired = true;
+                SimulatedRadio.Devices[1].Sonic = new SimulatedSonic { Id = SecondPod, Flavor = 7, Strength = 11, MaxDuration = 600, Puffs = { new SimulatedPuff { Time = DateTimeOffset.UtcNow, Duration = 900 } } };
                 lock (Store.Sync)
-                    Store.Devices.Add(new CustomerDevice { SerialNumber = Serial, CustomerID = "1", Uuid = SimulatedRadio.Devices[0].Id.ToString(), FirmwareVersion = "1.2.0", SKU = "BR" });
+                    foreach (var device in SimulatedRadio.Devices)
+                        Store.Devices.Add(new CustomerDevice { SerialNumber = device.SerialNumber, CustomerID = "1", Uuid = device.Id.ToString(), FirmwareVersion = device.FirmwareVersion, SKU = device.Sku });
+            }
             Launch(loggedIn: true);
             WaitFor<HomePage>();
         }
@@ -69,7 +77,7 @@ namespace Quavefen.Tests
         public void DeviceSonicAndPuffsAreStoredActivatedPostedAndPulled()
         {
             Start(withDevice: true);
-            Assert.True(Pump(() => Events().Count == 8));
+            Assert.True(Pump(() => Events().Count == 8 && App.Database.GetDBConsumptionEventModelsBySonicIDAsync(SecondPod).Count == 1));
 
             Sync(() => Store.Pods.Any(p => p.PodId == Pod && p.UserID == 1) && Store.ConsumptionEvents.Count(e => e.PodId == Pod) == 8);
             Assert.True(Row().IsBackendActivated);

@@ -22,10 +22,16 @@ namespace Quavefen.Helpers
         #region Methods
 
         /// <summary>
-        /// MD5 of the file's bytes as lower-case hex, the form the back end gives for firmware.
+        /// MD5 of the file's bytes as lower-case hex, the form the back end gives for firmware;
+        /// null when there is no such file.
         /// </summary>
         public static string CalculateMD5(string path)
         {
+            if (!File.Exists(path))
+            {
+                return null;
+            }
+
             using (var md5 = MD5.Create())
             using (var stream = File.OpenRead(path))
             {

@@ -83,6 +83,8 @@ namespace Quavefen.Tests
             vm.InstallUpdateCommand.Execute(null);
             AppHarness.Answer("The update failed.", "Ok");
             Assert.True(Pump(() => !File.Exists(Zip)));
+            vm.InstallUpdateCommand.Execute(null);
+            AppHarness.Answer("The update failed.", "Ok");
             Assert.Equal("1.1.0", SimulatedRadio.Devices[0].FirmwareVersion);
         }
 

@@ -24,7 +24,7 @@ namespace Quavefen.Tests
 {
     public class DeviceTests : IDisposable
     {
-        const string Brown = "QF2611001", Blue = "QF2611002", Foreign = "QF000000099BL";
+        const string Brown = "QF2611001", Blue = "QF2611002", Foreign = "QF000000099";
 
         public DeviceTests() => AppHarness.Reset();
 

@@ -59,7 +59,7 @@ namespace Quavefen.Tests
             Assert.DoesNotContain(Store.Devices, d => d.SerialNumber == ble.SerialNumber);
             Assert.Equal(4, Run(devices.PatchCustomerDeviceAsync(db, "1.2.0")).ErrorResponseModel.Code);
 
-            ble.SerialNumber = "QF000000099BL"; // another user's
+            ble.SerialNumber = "QF000000099"; // another user's
             Assert.Equal(5, Run(devices.ActivateCustomerDeviceAsync(ble)).ErrorResponseModel.Code);
             Assert.Equal(Store.FirmwareMD5, Run(devices.GetCurrentFirmwareVersionDeviceAsync()).MD5);
         }

@@ -8,6 +8,8 @@ using Quavefen.Host;
 using Quavefen.Services;
 using Xamarin.Forms;
 
+// The phone's app data folder is there from the install on; the database, preferences and bonds live in it.
+Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 FormsPlatform.Init();
 DependencyService.Register<IDeviceOrientationService, OrientationService>();
 // The phone keeps its Bluetooth bonds from one app launch to the next: those of earlier runs are restored here, saved at the end.

@@ -8,12 +8,11 @@ using Quavefen.Host;
 using Quavefen.Services;
 using Xamarin.Forms;
 
-// The phone's app data folder is there from the install on; the database, preferences and bonds live in it.
-Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 FormsPlatform.Init();
 DependencyService.Register<IDeviceOrientationService, OrientationService>();
 // The phone keeps its Bluetooth bonds from one app launch to the next: those of earlier runs are restored here, saved at the end.
-var bonds = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "bonded-devices.txt");
+// Its app data folder, which holds them with the database, is there from the install on.
+var bonds = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "bonded-devices.txt");
 var bonded = File.Exists(bonds) ? File.ReadAllLines(bonds) : [];
 foreach (var device in Plugin.BLE.SimulatedRadio.Devices.Where(d => bonded.Contains(d.SerialNumber)))
     device.Paired = true;

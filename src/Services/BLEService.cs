@@ -371,7 +371,7 @@ namespace Quavefen.Services
                 }
             }
 
-            // Only the first queued device is requested here. The others stay in DevicesToRequest.
+            // The first queued device is requested here; its request hands on to the others in DevicesToRequest.
             if (DevicesToRequest != null && DevicesToRequest.Count != 0)
             {
                 BLEDeviceModel bleDeviceModel = DevicesToRequest.FirstOrDefault();

@@ -521,8 +521,8 @@ namespace Quavefen.Services
                 return false;
             }
 
-            // The timeout comes from Task.WhenAny, not from this token. When the delay wins, false
-            // is returned while the connect task is left running.
+            // The timeout comes from Task.WhenAny; when the delay wins, this token cancels the
+            // connect before false is returned.
             CancellationTokenSource tokenSource = new CancellationTokenSource();
 
             try
@@ -555,7 +555,7 @@ namespace Quavefen.Services
                 }
                 else
                 {
-                   
+                    tokenSource.Cancel();
                     return false;
                 }
             }
@@ -591,14 +591,14 @@ namespace Quavefen.Services
 
             // Kept in a field so StopConnecting can cancel it. A second call overwrites it,
             // leaving the earlier attempt beyond StopConnecting's reach.
-            _cancellationTokenSourceKnownDevice = new CancellationTokenSource();
+            var cancellationTokenSource = _cancellationTokenSourceKnownDevice = new CancellationTokenSource();
 
             try
             {
                 // The timeout is in milliseconds. Expiry surfaces as TaskCanceledException below.
-                _cancellationTokenSourceKnownDevice.CancelAfter(timeout);
+                cancellationTokenSource.CancelAfter(timeout);
 
-                IDevice device = await Adapter.ConnectToKnownDeviceAsync(guidDevice, new ConnectParameters(forceBleTransport: true), _cancellationTokenSourceKnownDevice.Token);
+                IDevice device = await Adapter.ConnectToKnownDeviceAsync(guidDevice, new ConnectParameters(forceBleTransport: true), cancellationTokenSource.Token);
                 // update if already known
                 BLEDeviceModel foundBleDeviceModel = this.BLEDeviceModels.FirstOrDefault(d => d.GuidId == device.Id);
 
@@ -638,11 +638,11 @@ namespace Quavefen.Services
             }
             finally
             {
-                // StopConnecting may already have disposed and cleared the field, hence the null
-                // check.
-                if (_cancellationTokenSourceKnownDevice != null)
+                // StopConnecting may already have disposed and cleared the field, and a later call
+                // may have replaced it, so only this call's own source is disposed and cleared.
+                cancellationTokenSource.Dispose();
+                if (_cancellationTokenSourceKnownDevice == cancellationTokenSource)
                 {
-                    _cancellationTokenSourceKnownDevice.Dispose();
                     _cancellationTokenSourceKnownDevice = null;
                 }
             }

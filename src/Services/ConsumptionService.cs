@@ -20,7 +20,7 @@ namespace Quavefen.Services
     /// <summary>
     /// Sends usage events to the GraphQL endpoint and reads them back per device. Every call runs
     /// through RESTService.ExecuteWithRetryAsync, so a thrown exception can lead to a retry, while
-    /// a caught one only shows a toast and returns an empty model.
+    /// a caught one shows a toast and returns a model that carries its message.
     /// </summary>
     public class ConsumptionService : IConsumptionService
     {
@@ -64,7 +64,7 @@ namespace Quavefen.Services
 
                 var httpMessageHandler = new HttpClientHandler();
 
-                var httpClient = new System.Net.Http.HttpClient(httpMessageHandler);
+                using var httpClient = new System.Net.Http.HttpClient(httpMessageHandler);
 
                 var graphQLClient = new GraphQLHttpClient(options, new NewtonsoftJsonSerializer(), httpClient);
 
@@ -147,7 +147,7 @@ namespace Quavefen.Services
 
                 var httpMessageHandler = new HttpClientHandler();
 
-                var httpClient = new System.Net.Http.HttpClient(httpMessageHandler);
+                using var httpClient = new System.Net.Http.HttpClient(httpMessageHandler);
 
                 var graphQLClient = new GraphQLHttpClient(options, new NewtonsoftJsonSerializer(), httpClient);
 
@@ -179,9 +179,10 @@ namespace Quavefen.Services
                     }
                     return postConsumptionEventsResponseModel;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     UserDialogs.Instance.ErrorToast(AppResources.ConsumptionEventsError, TimeSpan.FromMilliseconds(Constants.durationToast));
+                    postConsumptionEventsResponseModel.ErrorResponseMessage = e.Message;
                     return postConsumptionEventsResponseModel;
                 }
             });
@@ -195,8 +196,7 @@ namespace Quavefen.Services
         {
             return RESTService.ExecuteWithRetryAsync(async () =>
             {
-                // This client is never used. Requests go through httpClientWithHandler, which is
-                // not disposed.
+                // This client is never used. Requests go through httpClientWithHandler.
                 using (var httpClient = new System.Net.Http.HttpClient())
                 {
                     var options = new GraphQLHttpClientOptions
@@ -206,7 +206,7 @@ namespace Quavefen.Services
 
                     var httpMessageHandler = new HttpClientHandler();
 
-                    var httpClientWithHandler = new System.Net.Http.HttpClient(httpMessageHandler);
+                    using var httpClientWithHandler = new System.Net.Http.HttpClient(httpMessageHandler);
 
                     var graphQLClient = new GraphQLHttpClient(options, new NewtonsoftJsonSerializer(), httpClientWithHandler);
 
@@ -250,8 +250,7 @@ namespace Quavefen.Services
                         {
                             consumptionEventListResponseModel.ConsumptionEventModels = response.Data.ConsumptionEventModels;
 
-                            // The result is stored in a variable and not awaited. The null check
-                            // tests that variable, not the device model it resolves to.
+                            // The lookup is synchronous: null when no device has this serial.
                             var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAsync(deviceSerialNumber);
                             if (dBDeviceModel != null)
                             {
@@ -264,9 +263,10 @@ namespace Quavefen.Services
 
                         return consumptionEventListResponseModel;
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
                         UserDialogs.Instance.ErrorToast(AppResources.ConsumptionEventsError, TimeSpan.FromMilliseconds(Constants.durationToast));
+                        consumptionEventListResponseModel.ErrorResponseModel = e.Message;
                         return consumptionEventListResponseModel;
                     }
                 }

@@ -45,10 +45,9 @@ namespace Quavefen.Services
 
                     if (!responseMessage.IsSuccessStatusCode)
                     {
-                        // This assumes that a failed response body deserializes to
-                        // ErrorResponseModel with a Code. If the body is empty, JSON null, or has
-                        // no code, this throws before the IsNullOrEmpty check is reached.
-                        var error = JsonConvert.DeserializeObject<ErrorResponseModel>(content).Code.ToString();
+                        // An empty or JSON null body gives no code, which is thrown below as
+                        // HttpRequestException.
+                        var error = JsonConvert.DeserializeObject<ErrorResponseModel>(content)?.Code.ToString();
                         if (!string.IsNullOrEmpty(error))
                         {
                             // The unauthenticated code is thrown rather than returned, so the
@@ -82,12 +81,10 @@ namespace Quavefen.Services
             {
                 using (var httpClient = new System.Net.Http.HttpClient())
                 {
-                    // The JSON is built by hand. Serial, versions, Uuid and SKU are not escaped,
-                    // so a quote in any of them breaks the body. userID is round-tripped through
-                    // int.Parse, which throws when it is empty or non-numeric.
-                    var jsonString = "{\"serialNumber\":\"" + bleDeviceModel.SerialNumber + "\",\"firmwareVersion\":\""
-                        + bleDeviceModel.FirmwareVersion + "\",\"hardwareVersion\":\""
-                        + bleDeviceModel.HardwareVersion + "\",\"uuid\":\"" + bleDeviceModel.Uuid + "\",\"userID\":\"" + int.Parse(_userIDPreferences).ToString() + "\",\"SKU\":\"" + bleDeviceModel.SkuModel.Code + "\"}";
+                    // The values the device reports are escaped by the serializer. userID is
+                    // round-tripped through int.Parse, which throws when it is empty or non-numeric.
+                    var jsonString = JsonConvert.SerializeObject(new { serialNumber = bleDeviceModel.SerialNumber, firmwareVersion = bleDeviceModel.FirmwareVersion,
+                        hardwareVersion = bleDeviceModel.HardwareVersion, uuid = bleDeviceModel.Uuid, userID = int.Parse(_userIDPreferences).ToString(), SKU = bleDeviceModel.SkuModel.Code });
 
                     var authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", RESTService.BearerToken);
                     var content = new System.Net.Http.StringContent(jsonString, Encoding.UTF8, "application/json");
@@ -105,7 +102,7 @@ namespace Quavefen.Services
 
                     if (!responseMessage.IsSuccessStatusCode)
                     {
-                        var error = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent).Code.ToString();
+                        var error = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(error))
                         {
                             if (error == Constants.unauthenticedTokenErrorCode)
@@ -140,8 +137,7 @@ namespace Quavefen.Services
             {
                 using (var httpClient = new System.Net.Http.HttpClient())
                 {
-                    var jsonString = "{\"serialNumber\":\"" + dbDeviceModel.SerialNumber + "\",\"firmwareVersion\":\""
-                        + firmwareVersion + "\"}";
+                    var jsonString = JsonConvert.SerializeObject(new { serialNumber = dbDeviceModel.SerialNumber, firmwareVersion });
 
                     var authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", RESTService.BearerToken);
                     var content = new System.Net.Http.StringContent(jsonString, Encoding.UTF8, "application/json");
@@ -157,7 +153,7 @@ namespace Quavefen.Services
 
                     if (!responseMessage.IsSuccessStatusCode)
                     {
-                        var error = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent).Code.ToString();
+                        var error = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(error))
                         {
                             if (error == Constants.unauthenticedTokenErrorCode)
@@ -189,7 +185,7 @@ namespace Quavefen.Services
                 using (var httpClient = new System.Net.Http.HttpClient())
                 {
                     // The key is "userid", in lower case, unlike the "userID" used for activation.
-                    var jsonString = "{\"serialNumber\":\"" + dbDeviceModel.SerialNumber + "\",\"userid\":\"" + int.Parse(_userIDPreferences).ToString() + "\"}";
+                    var jsonString = JsonConvert.SerializeObject(new { serialNumber = dbDeviceModel.SerialNumber, userid = int.Parse(_userIDPreferences).ToString() });
 
                     var authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", RESTService.BearerToken);
                     var content = new System.Net.Http.StringContent(jsonString, Encoding.UTF8, "application/json");
@@ -214,7 +210,7 @@ namespace Quavefen.Services
 
                     if (!responseMessage.IsSuccessStatusCode)
                     {
-                        var error = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent).Code.ToString();
+                        var error = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(error))
                         {
                             if (error == Constants.unauthenticedTokenErrorCode)

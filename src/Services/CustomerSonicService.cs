@@ -53,10 +53,9 @@ namespace Quavefen.Services
                     // any other error code is returned to the caller inside ErrorResponseModel.
                     if (!message.IsSuccessStatusCode)
                     {
-                        // Assumes the error body is JSON with a Code; a null or non-JSON body
-                        // throws here, and that exception is not HttpRequestException, so it is
-                        // not retried.
-                        string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage).Code.ToString();
+                        // An empty or JSON null body gives no code and is retried below; a
+                        // non-JSON body throws here, and that exception is not retried.
+                        string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage)?.Code.ToString();
                         if (!string.IsNullOrEmpty(errorCode))
                         {
                             if (errorCode == Constants.unauthenticedTokenErrorCode)
@@ -101,12 +100,12 @@ namespace Quavefen.Services
             {
                 using (var httpClient = new HttpClient())
                 {
-                    // Every value, including maxDuration, is sent as a JSON string, and values are
-                    // concatenated without escaping, so a quote inside a field changes the body.
-                    string postCustomerSonicRequest = "{\"podID\":\"" + dbSonicModel.SonicID + "\",\"deviceSerialNumber\":\"" + dbSonicModel.DeviceSerialNumber
-                       + "\",\"manufacturerID\":\"" + dbSonicModel.ManufacturerID + "\",\"userID\":\"" + int.Parse(_userIDPreferences).ToString() 
-                       + "\",\"flavorCode\":\"" + dbSonicModel.FlavorCode  + "\", \"strengthCode\":\"" + dbSonicModel.StrengthCode
-                       +  "\", \"usageCode\":\"" + dbSonicModel.UsageCode + "\", \"maxDuration\":\"" + dbSonicModel.MaxDuration.ToString() + "\", \"statusDate\":\"" + dbSonicModel.StatusDate + "\"}";
+                    // Every value, including maxDuration, is sent as a JSON string, escaped by the
+                    // serializer.
+                    string postCustomerSonicRequest = Newtonsoft.Json.JsonConvert.SerializeObject(new { podID = dbSonicModel.SonicID, deviceSerialNumber = dbSonicModel.DeviceSerialNumber,
+                       manufacturerID = dbSonicModel.ManufacturerID, userID = int.Parse(_userIDPreferences).ToString(),
+                       flavorCode = dbSonicModel.FlavorCode, strengthCode = dbSonicModel.StrengthCode,
+                       usageCode = dbSonicModel.UsageCode, maxDuration = dbSonicModel.MaxDuration.ToString(), statusDate = dbSonicModel.StatusDate });
 
                     var authenticationHeaderValue = new AuthenticationHeaderValue("Bearer", RESTService.BearerToken);
 
@@ -125,7 +124,7 @@ namespace Quavefen.Services
                         try
                         {
                             activateCustomerSonicResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage);
-                            if (!string.IsNullOrEmpty(activateCustomerSonicResponse.ErrorResponseModel.Code.ToString()))
+                            if (!string.IsNullOrEmpty(activateCustomerSonicResponse.ErrorResponseModel?.Code.ToString()))
                             {
                                 if (activateCustomerSonicResponse.ErrorResponseModel.Code.ToString() == Constants.unauthenticedTokenErrorCode)
                                 {
@@ -171,8 +170,7 @@ namespace Quavefen.Services
             {
                 using (var httpClient = new HttpClient())
                 {
-                    string postCustomerSonicRequest = "{\"podID\":\"" + dbSonicModel.SonicID + "\",\"userID\":\"" + int.Parse(_userIDPreferences).ToString()
-                       + "\"}";
+                    string postCustomerSonicRequest = Newtonsoft.Json.JsonConvert.SerializeObject(new { podID = dbSonicModel.SonicID, userID = int.Parse(_userIDPreferences).ToString() });
 
                     var authenticationHeaderValue = new AuthenticationHeaderValue("Bearer", RESTService.BearerToken);
 
@@ -198,7 +196,7 @@ namespace Quavefen.Services
                     if (!message.IsSuccessStatusCode)
                     {
 
-                        string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage).Code.ToString();
+                        string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage)?.Code.ToString();
                         if (!string.IsNullOrEmpty(errorCode))
                         {
                             if (errorCode == Constants.unauthenticedTokenErrorCode)

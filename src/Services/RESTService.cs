@@ -112,7 +112,7 @@ namespace Quavefen.Services
             {
                 UserDialogs.Instance.ShowLoading(AppResources.Loading);
 
-                var content = new StringContent("{\"username\":\"" + userFormModel.Email.Value + "\",\"password\":\"" + userFormModel.Password.Value + "\"}", Encoding.UTF8, "application/json");
+                var content = new StringContent(JsonConvert.SerializeObject(new { username = userFormModel.Email.Value, password = userFormModel.Password.Value }), Encoding.UTF8, "application/json");
 
                 // Uses the base address set in the constructor.
                 HttpResponseMessage response = await _httpClient.PostAsync(Constants.loginEndpoint, content);
@@ -165,7 +165,7 @@ namespace Quavefen.Services
             try
             {
 
-                var content = new StringContent("{\"email\":\"" + email + "\",\"source\":\"" + Constants.sourceInitiatePasswordReset + "\"}", Encoding.UTF8, "application/json");
+                var content = new StringContent(JsonConvert.SerializeObject(new { email, source = Constants.sourceInitiatePasswordReset }), Encoding.UTF8, "application/json");
 
                 HttpResponseMessage response = await _httpClient.PostAsync(Constants.initiatePasswordResetEndpoint, content);
                 string loginResponse = await response.Content.ReadAsStringAsync();
@@ -182,10 +182,10 @@ namespace Quavefen.Services
                 return initiatePasswordResetResponse;
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // On an exception the empty response object is returned, with no data and no error
-                // model.
+                // On an exception the response carries its message as the error model.
+                initiatePasswordResetResponse.ErrorResponseModel = new ErrorResponseModel { Message = e.Message };
                 return initiatePasswordResetResponse;
             }
         }
@@ -200,7 +200,7 @@ namespace Quavefen.Services
 
             try
             {
-                var content = new StringContent("{\"requestID\":\"" + resetPasswordFormModel.RequestID + "\",\"token\":\"" + resetPasswordFormModel.Token + "\", \"newPassword\":\"" + resetPasswordFormModel.Password.Value + "\"}", Encoding.UTF8, "application/json");
+                var content = new StringContent(JsonConvert.SerializeObject(new { requestID = resetPasswordFormModel.RequestID, token = resetPasswordFormModel.Token, newPassword = resetPasswordFormModel.Password.Value }), Encoding.UTF8, "application/json");
 
                 HttpResponseMessage response = await _httpClient.PostAsync(Constants.resetPasswordEndpoint, content);
                 string loginResponse = await response.Content.ReadAsStringAsync();
@@ -217,8 +217,9 @@ namespace Quavefen.Services
                 return resetPasswordResponse;
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                resetPasswordResponse.ErrorResponseModel = new ErrorResponseModel { Message = e.Message };
                 return resetPasswordResponse;
             }
         }

@@ -76,7 +76,7 @@ namespace Quavefen.Tests
 
         /// <summary>
         /// The sample radio, no row in the app's database, nothing of the seed user's on the back end
-        /// but its account.
+        /// but its account with the seed password.
         /// </summary>
         public static void Reset()
         {
@@ -89,6 +89,7 @@ namespace Quavefen.Tests
                 }
             lock (Store.Sync)
             {
+                Store.Users.Single(u => u.Id == 1).Password = "password1";
                 Store.Devices.RemoveAll(d => d.CustomerID == "1");
                 Store.Pods.RemoveAll(p => p.UserID == 1);
                 Store.ConsumptionEvents.RemoveAll(e => e.UserID == 1);

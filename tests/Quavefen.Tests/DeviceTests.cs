@@ -148,8 +148,11 @@ namespace Quavefen.Tests
             var list = StartWith(Brown, "BR");
             var brown = Model(Brown);
             SimulatedRadio.LoseConnection(Brown);
+            Sim(Blue).InRange = false; // a connect meanwhile still times out when the reconnect ends first
+            var other = BLEService.GetInstance().ConnectToKnownDeviceAsync(Sim(Blue).Id, 500);
             Assert.False(brown.IsConnected);
-            Assert.True(Pump(() => brown.IsConnected && Sim(Brown).State == DeviceState.Connected));
+            Assert.True(Pump(() => brown.IsConnected && Sim(Brown).State == DeviceState.Connected && other.IsCompleted));
+            Assert.False(other.Result);
 
             SimulatedRadio.SetState(BluetoothState.Off);
             Assert.Contains(AppHarness.Dialogs.TakeToasts(), t => t.Message == "Bluetooth is off");

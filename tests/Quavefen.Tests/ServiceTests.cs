@@ -38,7 +38,7 @@ namespace Quavefen.Tests
             Assert.Equal("Incorrect email or password.", Run(rest.LoginWithCredentialsAsync(form)).Message);
 
             var reset = new ResetPasswordFormModel { RequestID = Run(rest.InitiatePasswordResetAsync(form.Email.Value)).RequestID, Token = "bad" };
-            reset.Password.Value = form.Password.Value = "password1";
+            reset.Password.Value = form.Password.Value = "pass\"word1"; // sent escaped
             Assert.Equal(3, Run(rest.ResetPasswordAsync(reset)).ErrorResponseModel.Code);
             reset.Token = Store.LatestResetCode(form.Email.Value);
             Assert.NotNull(Run(rest.ResetPasswordAsync(reset)).Token);
@@ -50,10 +50,10 @@ namespace Quavefen.Tests
         public void DevicesAreActivatedListedPatchedAndDeleted()
         {
             var devices = Launch<ICustomerDeviceService>();
-            var ble = new BLEDeviceModel { SerialNumber = "QF2611701-BR", FirmwareVersion = "1.1.0", Uuid = "uuid-701", SkuModel = App.Skus[0] };
+            var ble = new BLEDeviceModel { SerialNumber = "QF2611701-BR", FirmwareVersion = "1.1.0", Uuid = "uuid-\"701", SkuModel = App.Skus[0] };
             var db = new DBDeviceModel { SerialNumber = ble.SerialNumber };
             Assert.Null(Run(devices.ActivateCustomerDeviceAsync(ble)).ErrorResponseModel);
-            Assert.Contains(Run(devices.GetCustomerDevicesAsync()).CustomerDeviceModels, d => d.SerialNumber == ble.SerialNumber && d.Uuid == "uuid-701" && d.SKU == "BR");
+            Assert.Contains(Run(devices.GetCustomerDevicesAsync()).CustomerDeviceModels, d => d.SerialNumber == ble.SerialNumber && d.Uuid == "uuid-\"701" && d.SKU == "BR");
             Assert.Equal("1.2.0", Run(devices.PatchCustomerDeviceAsync(db, "1.2.0")).CustomerDeviceModel.FirmwareVersion);
             Assert.Null(Run(devices.DeleteCustomerDeviceAsync(db)).ErrorResponseModel);
             Assert.DoesNotContain(Store.Devices, d => d.SerialNumber == ble.SerialNumber);
@@ -91,9 +91,9 @@ namespace Quavefen.Tests
             Assert.Equal(((now - 50).ToString(), "S-711", 900, 1), (found.Timestamp, found.SonicID, found.Duration, found.UserID));
 
             Store.ApiKey = "other"; // the app's x-api-key is refused: the caller is told
-            var refused = Run(consumption.PostConsumptionEventsAsync(events)).ErrorResponseMessage;
+            var refused = (Run(consumption.PostConsumptionEventsAsync(events)).ErrorResponseMessage, Run(((ConsumptionService)consumption).PostConsumptionEventAsync(events[0])).ErrorResponseMessage);
             Store.ApiKey = Constants.keyAuth;
-            Assert.NotNull(refused);
+            Assert.True(refused.Item1 != null && refused.Item2 != null);
         }
 
         [Fact]

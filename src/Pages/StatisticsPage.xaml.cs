@@ -20,6 +20,13 @@ namespace Quavefen.Pages
             _statisticsViewModel = new StatisticsViewModel();
             BindingContext = _statisticsViewModel;
 
+            InitSegmentedBarControlFiltersDBDeviceModels();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            // Made on every appearing, as OnDisappearing drops them.
             // The sonics list is set here in code rather than bound in XAML, so it refreshes only
             // when this message arrives.
             MessagingCenter.Subscribe<StatisticsViewModel>(this, "sonicsListChanged", (StatisticsViewModel sender) =>
@@ -27,8 +34,6 @@ namespace Quavefen.Pages
                 if (_statisticsViewModel.Sonics != null)
                     BindableLayout.SetItemsSource(sonicsList, _statisticsViewModel.Sonics);
             });
-
-            InitSegmentedBarControlFiltersDBDeviceModels();
 
             MessagingCenter.Subscribe<StatisticsViewModel>(this, "timePeriodChanged", (StatisticsViewModel sender) =>
             {
@@ -39,7 +44,6 @@ namespace Quavefen.Pages
             {
                 UnsubscribeMessagingCenter();
             });
-
         }
 
         private void InitSegmentedBarControlFiltersDBDeviceModels()
@@ -65,7 +69,7 @@ namespace Quavefen.Pages
         {
             base.OnDisappearing();
             // Subscriptions are dropped on disappearing, so messages sent while the page is hidden
-            // are not handled by it.
+            // are not handled by it; OnAppearing makes them again.
             UnsubscribeMessagingCenter();
         }
 

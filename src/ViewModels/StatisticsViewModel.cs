@@ -261,12 +261,13 @@ namespace Quavefen.ViewModels
 
         public List<string> InitEventsForTimePeriod()
         {
-            // The list is cleared in place rather than replaced. Since the setter is not called,
-            // no change notification fires for it.
+            // The lists are cleared in place rather than replaced. Since the setters are not called,
+            // no change notification fires for them.
             if (_eventsInTimePeriod != null && _eventsInTimePeriod.Count > 0)
             {
                 _eventsInTimePeriod.Clear();
             }
+            _sonicsUsedInThePeriod.Clear();
 
             List<string> result = new List<string>();
 
@@ -292,9 +293,7 @@ namespace Quavefen.ViewModels
                     // int.Parse throws if the stored userID is missing or empty.
                     foreach (var eventModel in App.Database.GetDBConsumptionEventModelsByTimeUserAsync(day, int.Parse(_userIDPreferences)))
                     {
-                        // Each SonicID is added at most once. This list is not cleared here, so
-                        // IDs found for earlier periods or filters stay in it until the view model
-                        // is recreated.
+                        // Each SonicID is added at most once.
                         if (string.IsNullOrEmpty(_sonicsUsedInThePeriod.Where(x => x == eventModel.SonicID).FirstOrDefault()))
                         {
                             _sonicsUsedInThePeriod.Add(eventModel.SonicID);

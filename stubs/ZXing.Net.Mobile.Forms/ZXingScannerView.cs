@@ -8,12 +8,15 @@ namespace ZXing.Net.Mobile.Forms
 {
     /// <summary>
     /// A barcode scanner view. There is no camera: <see cref="Present"/> shows a code to every live scanner, which
-    /// while scanning reports it through OnScanResult with a result decoded by ZXing from a rendered QR code.
+    /// while scanning and analyzing reports it through OnScanResult with a result decoded by ZXing from a rendered QR code.
     /// </summary>
     public class ZXingScannerView : View
     {
         public static readonly BindableProperty IsScanningProperty = BindableProperty.Create(
             nameof(IsScanning), typeof(bool), typeof(ZXingScannerView), false);
+
+        public static readonly BindableProperty IsAnalyzingProperty = BindableProperty.Create(
+            nameof(IsAnalyzing), typeof(bool), typeof(ZXingScannerView), true);
 
         static readonly List<WeakReference<ZXingScannerView>> Views = new List<WeakReference<ZXingScannerView>>();
 
@@ -29,6 +32,13 @@ namespace ZXing.Net.Mobile.Forms
             set => SetValue(IsScanningProperty, value);
         }
 
+        /// <summary>While false the camera stays on but no code is read.</summary>
+        public bool IsAnalyzing
+        {
+            get => (bool)GetValue(IsAnalyzingProperty);
+            set => SetValue(IsAnalyzingProperty, value);
+        }
+
         /// <summary>Raised on the presenting thread (not the main thread) for each code seen.</summary>
         public event Action<Result> OnScanResult;
 
@@ -42,8 +52,8 @@ namespace ZXing.Net.Mobile.Forms
 
         /// <summary>
         /// Puts a QR code holding <paramref name="text"/> before the camera: renders it with ZXing's writer, decodes
-        /// the picture with ZXing's reader, and raises OnScanResult on every scanner that is scanning and shown in a
-        /// parent. Returns how many scanners saw it.
+        /// the picture with ZXing's reader, and raises OnScanResult on every scanner that is scanning, analyzing and
+        /// shown in a parent. Returns how many scanners saw it.
         /// </summary>
         public static int Present(string text)
         {
@@ -62,7 +72,7 @@ namespace ZXing.Net.Mobile.Forms
             {
                 Views.RemoveAll(w => !w.TryGetTarget(out _));
                 foreach (var weak in Views)
-                    if (weak.TryGetTarget(out var view) && view.IsScanning && view.Parent != null)
+                    if (weak.TryGetTarget(out var view) && view.IsScanning && view.IsAnalyzing && view.Parent != null)
                         seeing.Add(view);
             }
             foreach (var view in seeing)

@@ -90,7 +90,13 @@ namespace Quavefen.Tests
             ZXingScannerView.Present("XX2611002-BL");
             Pump(() => false, 1);
             AppHarness.WaitFor<BarcodePage>();
-            Finish(Scan(Blue + "-BL"));
+            var scan = Scan(Blue + "-BL");
+            Assert.True(Pump(() => scan.IsDeviceConnected));
+            SimulatedRadio.LoseConnection(Blue); // gone before Finish: a new search is offered
+            scan.FinishCommand.Execute(null);
+            Assert.True(Pump(() => scan.IsError && scan.IsRetryButtonVisible));
+            scan.RetryCommand.Execute(null);
+            Finish(scan);
 
             AppHarness.WaitFor<DevicesPage>();
             Assert.True(Pump(() => list.IsOneDeviceInDB && list.BleDeviceCollectionViewModels.Single().BLEDeviceModel.SerialNumber == Blue));
@@ -135,8 +141,16 @@ namespace Quavefen.Tests
             StartWith(Blue, "BL");
             var blue = Model(Blue);
             Assert.False(blue.IsPaired);
+            var row = Stored(Blue);
+            row.IsPaired = true; // stored as paired: the search ends in the error state
+            App.Database.SaveDBDeviceModelAsync(row);
             blue.PairDeviceCommand.Execute(null);
-            Finish(Scan());
+            var scan = Scan();
+            Assert.True(Pump(() => scan.IsError && scan.IsRetryButtonVisible));
+            row.IsPaired = false;
+            App.Database.SaveDBDeviceModelAsync(row);
+            scan.RetryCommand.Execute(null);
+            Finish(scan);
             AppHarness.WaitFor<DevicesPage>();
             Assert.True(Pump(() => blue.IsPaired && blue.IsConnected && blue.BatteryLevel == 85));
             Assert.True(Stored(Blue).IsPaired);

@@ -155,19 +155,25 @@ namespace Quavefen.Tests
         {
             Start();
             Sonic(Pod);
-            Puff(Pod, 1, 700000); Puff(Pod, 6, 1000); Puff(Pod, 7, 1000); Puff(Pod, 30, 1000);
+            Sonic("P2");
+            Puff(Pod, 1, 700000); Puff(Pod, 6, 1000); Puff(Pod, 7, 1000); Puff(Pod, 30, 1000); Puff("P2", 20, 1000);
             var group = new SonicsGroupModel { Sonics = new List<DBSonicModel> { Row() } };
             new SonicsFlavorViewModel(null, group);
             Assert.Equal(100d, group.Sonics[0].LiquidConsumed);
 
-            var vm = Open<StatisticsViewModel>(new StatisticsPage());
+            var page = new StatisticsPage();
+            var vm = Open<StatisticsViewModel>(page);
             Assert.Equal(("100 %", "100"), (Info(vm), Bar(vm, 1).ValueLabel));
             vm.FiltersItemChangedCommand.Execute(SegmentedBarControlFilterPuff);
             Assert.Equal("2 inhalations", Info(vm));
+            page.SendDisappearing(); // the app in the background, then back
+            page.SendAppearing();
             Period(vm, "Last month");
             Assert.Equal("3 inhalations", Info(vm));
             Period(vm, "Last year");
             Assert.Equal("4 inhalations", Info(vm));
+            Period(vm, "Last week");
+            Assert.Equal(Pod, vm.Sonics.Single().SonicID);
         }
     }
 }

@@ -107,9 +107,7 @@ namespace Quavefen.Pages.ConnectDevicePages
                     };
 
                     _scanner.SetBinding(ZXingScannerView.IsScanningProperty, "IsScanning");
-                    // Both bindings target IsScanningProperty, so the second replaces the first
-                    // and scanning follows IsAnalyzing only.
-                    _scanner.SetBinding(ZXingScannerView.IsScanningProperty, "IsAnalyzing");
+                    _scanner.SetBinding(ZXingScannerView.IsAnalyzingProperty, "IsAnalyzing");
 
                     _scanner.OnScanResult += OnScanResult;
                    

@@ -1,5 +1,6 @@
 using Quavefen.Models;
 using Quavefen.Pages.DevicesPages;
+using System.Linq;
 using System.Windows.Input;
 using Xamarin.Forms;
 
@@ -64,10 +65,11 @@ namespace Quavefen.ViewModels.DevicesModels
             BLEDeviceModel = bleDeviceModel;
             // When the settings screen reports "deviceDeleted", this page also pops itself so the
             // details of the removed device are no longer shown. There is no matching Unsubscribe
-            // here.
+            // here, so a details page left earlier still hears it: only one on the stack pops.
             MessagingCenter.Subscribe<SettingsDeviceViewModel>(this, "deviceDeleted", async sender =>
             {
-                await _navigation.PopAsync();
+                if (_navigation.NavigationStack.Any(page => page.BindingContext == this))
+                    await _navigation.PopAsync();
             });
             InitBackBtnCommand();
             InitSettingsDeviceCommand();

@@ -139,8 +139,7 @@ namespace Quavefen.ViewModels.DevicesModels
             {
                 Device.BeginInvokeOnMainThread(InitBleDeviceCollectionViewModels);
             });
-            // On logout the "deviceSavedInDB", "devicesListUpdated" and "logoutClicked"
-            // subscriptions are removed; "deviceDeleted" remains subscribed.
+            // On logout every subscription is removed.
             MessagingCenter.Subscribe<SettingsViewModel>(this, "logoutClicked", sender =>
             {
                 UnsubscribeMessagingCenter();
@@ -154,6 +153,7 @@ namespace Quavefen.ViewModels.DevicesModels
 
         private void UnsubscribeMessagingCenter()
         {
+            MessagingCenter.Unsubscribe<SettingsDeviceViewModel>(this, "deviceDeleted");
             MessagingCenter.Unsubscribe<ScanDeviceViewModel>(this, "deviceSavedInDB");
             MessagingCenter.Unsubscribe<BLEService>(this, "devicesListUpdated");
             MessagingCenter.Unsubscribe<SettingsViewModel>(this, "logoutClicked");

@@ -257,6 +257,7 @@ namespace Quavefen.ViewModels.DevicesModels
 								else
 								{
 									await UserDialogs.Instance.AlertAsync(message: AppResources.LocationPermissionDenied, title: AppResources.AlertErrorTitle);
+									IsUpdating = false;
 								}
 							}
 							else

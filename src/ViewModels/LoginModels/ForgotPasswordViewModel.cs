@@ -110,8 +110,9 @@ namespace Quavefen.ViewModels.LoginModels
         }
 
         /// <summary>
-        /// Disables Send while checking, then always re-enables it. Only an empty or null e-mail
-        /// fails; the format is not checked.
+        /// Disables Send while checking, and re-enables it when the check fails; a request that
+        /// goes out re-enables it when it ends. Only an empty or null e-mail fails; the format is
+        /// not checked.
         /// </summary>
         private bool ValidateForm()
         {
@@ -129,7 +130,7 @@ namespace Quavefen.ViewModels.LoginModels
                 UserForm.Email.IsNotValid = false;
             }
 
-            _isBtnSendEnabled = true;
+            _isBtnSendEnabled = string.IsNullOrEmpty(UserForm.Email.Value);
             RefreshCanExecutes();
             if (string.IsNullOrEmpty(UserForm.Email.Value))
             {

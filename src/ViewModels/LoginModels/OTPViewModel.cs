@@ -265,9 +265,9 @@ namespace Quavefen.ViewModels.LoginModels
                 isPasswordValid = true;
             }
 
-            // The button is enabled again even when validation fails, so the user can correct the
-            // fields and retry.
-            _isBtnValidateEnabled = true;
+            // The button is enabled again when validation fails, so the user can correct the
+            // fields and retry; a reset request that goes out enables it again when it ends.
+            _isBtnValidateEnabled = !isOTPValid || !isPasswordValid;
             RefreshCanExecutes();
 
             if (!isOTPValid || !isPasswordValid)

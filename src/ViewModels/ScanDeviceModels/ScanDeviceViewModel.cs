@@ -214,9 +214,8 @@ namespace Quavefen.ViewModels.ScanDeviceModels
         {
             FinishCommand = new Command(async () =>
             {
-                // Disables the button through CanExecute while the async work runs. On the
-                // early-return paths it is never re-enabled; those paths pop the page or leave it
-                // as is.
+                // Disables the button through CanExecute while the async work runs. The paths
+                // that pop the page leave it disabled.
                 _isBtnFinishEnabled = false;
                 RefreshCanExecutes();
 
@@ -235,6 +234,11 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                 {
                     await Task.Delay(500);
                     UserDialogs.Instance.HideLoading();
+                    // The device went away after connecting: the error state offers a new search.
+                    SubscribeEventsBLE();
+                    SetErrorUI();
+                    _isBtnFinishEnabled = true;
+                    RefreshCanExecutes();
                     return;
                 }
 
@@ -715,7 +719,7 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                 var deviceExist = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(int.Parse(_userIDPreferences), args.Device.Name);
                 // Connect only when this user has no stored record and nothing is connected yet,
                 // or when a stored record exists but is not paired. A device already stored and
-                // paired is ignored, and scanning stays stopped.
+                // paired is not connected, and the search ends in the error state.
                 if (((deviceExist == null && _currentDeviceConnected == null)) ||
                     (deviceExist != null && !deviceExist.IsPaired))
                 {
@@ -744,6 +748,10 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                         // still show the error state.
                         _currentDeviceConnected = bleDeviceModel;
                     }
+                }
+                else if (deviceExist != null)
+                {
+                    SetErrorUI();
                 }
             }
         }

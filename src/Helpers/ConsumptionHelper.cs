@@ -22,10 +22,10 @@ namespace Quavefen.Helpers
 
             foreach (var consumptionEvent in response.ConsumptionEventModels)
             {
-                if (App.Database.GetDBConsumptionEventModelBySonicIDTimestampDurationUserIDAsync(consumptionEvent.SonicID, consumptionEvent.Timestamp, consumptionEvent.Duration, consumptionEvent.UserID) != null)
+                if (App.Database.GetDBConsumptionEventModelBySonicIDTimestampDurationUserID(consumptionEvent.SonicID, consumptionEvent.Timestamp, consumptionEvent.Duration, consumptionEvent.UserID) != null)
                     continue;
 
-                App.Database.SaveDBConsumptionEventModelAsync(new DBConsumptionEventModel
+                App.Database.SaveDBConsumptionEventModel(new DBConsumptionEventModel
                 {
                     UserID = consumptionEvent.UserID,
                     SonicID = consumptionEvent.SonicID,

@@ -34,18 +34,18 @@ namespace Quavefen.Helpers
             var customerDeviceService = DependencyService.Get<ICustomerDeviceService>();
             var customerSonicService = DependencyService.Get<ICustomerSonicService>();
 
-            foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToDeletedByUserAsync(userID))
+            foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToDeletedByUser(userID))
             {
                 if ((await customerDeviceService.DeleteCustomerDeviceAsync(dbDeviceModel)).ErrorResponseModel == null)
-                    App.Database.DeleteDBDeviceModelAsync(dbDeviceModel);
+                    App.Database.DeleteDBDeviceModel(dbDeviceModel);
             }
 
-            foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToPatchedByUserAsync(userID))
+            foreach (var dbDeviceModel in App.Database.GetAllDBDeviceModelsToPatchedByUser(userID))
             {
                 if ((await customerDeviceService.PatchCustomerDeviceAsync(dbDeviceModel, dbDeviceModel.FirmwareVersion)).ErrorResponseModel == null)
                 {
                     dbDeviceModel.ToBePatchedFromBackend = false;
-                    App.Database.SaveDBDeviceModelAsync(dbDeviceModel);
+                    App.Database.SaveDBDeviceModel(dbDeviceModel);
                 }
             }
 
@@ -54,34 +54,34 @@ namespace Quavefen.Helpers
                 if ((await customerSonicService.ActivateCustomerSonicAsync(dbSonicModel)).ErrorResponseModel == null)
                 {
                     dbSonicModel.IsBackendActivated = true;
-                    App.Database.SaveDBSonicModelAsync(dbSonicModel);
+                    App.Database.SaveDBSonicModel(dbSonicModel);
                 }
             }
 
-            foreach (var dbSonicModel in App.Database.GetAllDBSonicModelsToDeletedByUserAsync(userID))
+            foreach (var dbSonicModel in App.Database.GetAllDBSonicModelsToDeletedByUser(userID))
             {
                 if ((await customerSonicService.DeleteCustomerSonicAsync(dbSonicModel)).ErrorResponseModel == null)
-                    App.Database.DeleteDBSonicModelAsync(dbSonicModel);
+                    App.Database.DeleteDBSonicModel(dbSonicModel);
             }
 
-            var dbConsumptionEventModels = App.Database.GetAllDBConsumptionEventModelsByUserAndNotBackendSynchronisedAsync(userID);
+            var dbConsumptionEventModels = App.Database.GetAllDBConsumptionEventModelsByUserAndNotBackendSynchronised(userID);
             if (dbConsumptionEventModels.Count > 0
                 && (await DependencyService.Get<IConsumptionService>().PostConsumptionEventsAsync(dbConsumptionEventModels)).ErrorResponseMessage == null)
             {
                 foreach (var dbConsumptionEventModel in dbConsumptionEventModels)
                 {
                     dbConsumptionEventModel.IsBackendSynchronized = true;
-                    App.Database.SaveDBConsumptionEventModelAsync(dbConsumptionEventModel);
+                    App.Database.SaveDBConsumptionEventModel(dbConsumptionEventModel);
                 }
             }
 
             var customerSonics = await customerSonicService.GetCustomerSonicsAsync();
             foreach (var customerSonicModel in customerSonics.CustomerSonicModels ?? Enumerable.Empty<CustomerSonicModel>())
             {
-                if (App.Database.GetDBSonicModelBySonicIDAndUserAsync(userID, customerSonicModel.SonicID) != null)
+                if (App.Database.GetDBSonicModelBySonicIDAndUser(userID, customerSonicModel.SonicID) != null)
                     continue;
 
-                App.Database.SaveDBSonicModelAsync(new DBSonicModel
+                App.Database.SaveDBSonicModel(new DBSonicModel
                 {
                     UserID = userID,
                     SonicID = customerSonicModel.SonicID,

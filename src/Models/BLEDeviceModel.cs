@@ -376,7 +376,7 @@ namespace Quavefen.Models
         private DBSonicModel SaveSonicInDB(byte[] value)
         {
             string sonicID = Encoding.ASCII.GetString(value, 8, value.Length - 8);
-            DBSonicModel dbSonicModel = App.Database.GetDBSonicModelBySonicIDAndUserAsync(_userID, sonicID);
+            DBSonicModel dbSonicModel = App.Database.GetDBSonicModelBySonicIDAndUser(_userID, sonicID);
 
             if (dbSonicModel == null)
             {
@@ -397,7 +397,7 @@ namespace Quavefen.Models
                     IsBackendUpdated = false,
                     ToBeDeletedFromBackend = false
                 };
-                App.Database.SaveDBSonicModelAsync(dbSonicModel);
+                App.Database.SaveDBSonicModel(dbSonicModel);
             }
 
             // Same fallback as the sonics pages: an unknown flavour code shows as flavour "0".
@@ -413,7 +413,7 @@ namespace Quavefen.Models
         /// </summary>
         private void UpdateConsumption(DBSonicModel dbSonicModel)
         {
-            List<DBConsumptionEventModel> events = App.Database.GetDBConsumptionEventModelsBySonicIDAsync(dbSonicModel.SonicID);
+            List<DBConsumptionEventModel> events = App.Database.GetDBConsumptionEventModelsBySonicID(dbSonicModel.SonicID);
             dbSonicModel.PuffConsumed = events.Count;
             dbSonicModel.LiquidConsumed = UtilHelper.LimitToRange(events.Sum(item => item.Duration) * 100 / Constants.sonicDurationMax, 0, 100);
         }
@@ -424,7 +424,7 @@ namespace Quavefen.Models
         /// </summary>
         private void SaveInDB()
         {
-            DBDeviceModel dbDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(_userID, SerialNumber);
+            DBDeviceModel dbDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUser(_userID, SerialNumber);
             if (dbDeviceModel == null)
                 return;
 
@@ -435,7 +435,7 @@ namespace Quavefen.Models
             dbDeviceModel.FirmwareVersion = FirmwareVersion;
             dbDeviceModel.HardwareVersion = HardwareVersion;
             dbDeviceModel.LastSynced = LastSynced;
-            App.Database.SaveDBDeviceModelAsync(dbDeviceModel);
+            App.Database.SaveDBDeviceModel(dbDeviceModel);
         }
 
         /// <summary>
@@ -451,9 +451,9 @@ namespace Quavefen.Models
             string timestamp = BitConverter.ToUInt32(value, 0).ToString();
             int duration = BitConverter.ToUInt16(value, 4);
 
-            if (App.Database.GetDBConsumptionEventModelBySonicIDTimestampDurationUserIDAsync(DBSonicModel.SonicID, timestamp, duration, _userID) == null)
+            if (App.Database.GetDBConsumptionEventModelBySonicIDTimestampDurationUserID(DBSonicModel.SonicID, timestamp, duration, _userID) == null)
             {
-                App.Database.SaveDBConsumptionEventModelAsync(new DBConsumptionEventModel
+                App.Database.SaveDBConsumptionEventModel(new DBConsumptionEventModel
                 {
                     UserID = _userID,
                     SonicID = DBSonicModel.SonicID,

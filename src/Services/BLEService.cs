@@ -177,7 +177,7 @@ namespace Quavefen.Services
 
             if (customerDevices.CustomerDeviceModels != null && customerDevices.CustomerDeviceModels.Count > 0)
             {
-                List<DBDeviceModel> dbDeviceModelList = App.Database.GetAllDBDeviceModelsByUserAsync(Int32.Parse(_userIDPreferences));
+                List<DBDeviceModel> dbDeviceModelList = App.Database.GetAllDBDeviceModelsByUser(Int32.Parse(_userIDPreferences));
 
                 foreach (CustomerDeviceModel customerDevice in customerDevices.CustomerDeviceModels)
                 {
@@ -251,7 +251,7 @@ namespace Quavefen.Services
                         // inserted again on the next merge.
                         try
                         {
-                            App.Database.SaveDBDeviceModelAsync(newdbDeviceModel);
+                            App.Database.SaveDBDeviceModel(newdbDeviceModel);
                         }
                         catch (Exception)
                         {
@@ -290,7 +290,7 @@ namespace Quavefen.Services
                                 }
                             }
 
-                            App.Database.SaveDBDeviceModelAsync(dBDeviceModelFound);
+                            App.Database.SaveDBDeviceModel(dBDeviceModelFound);
                         }
 
 
@@ -310,7 +310,7 @@ namespace Quavefen.Services
         {
 
 
-            foreach (DBDeviceModel dbdevice in App.Database.GetAllDBDeviceModelsByUserAsync(Convert.ToInt32(_userIDPreferences)))
+            foreach (DBDeviceModel dbdevice in App.Database.GetAllDBDeviceModelsByUser(Convert.ToInt32(_userIDPreferences)))
             {
                 if (!dbdevice.ToBeDeletedFromBackend)
                 {

@@ -251,13 +251,13 @@ namespace Quavefen.Services
                             consumptionEventListResponseModel.ConsumptionEventModels = response.Data.ConsumptionEventModels;
 
                             // The lookup is synchronous: null when no device has this serial.
-                            var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAsync(deviceSerialNumber);
+                            var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumber(deviceSerialNumber);
                             if (dBDeviceModel != null)
                             {
                                 // Records the sync time in Unix seconds as a string, for example
                                 // "1700000000".
                                 dBDeviceModel.LastConsumptionEventsSynced = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
-                                App.Database.SaveDBDeviceModelAsync(dBDeviceModel);
+                                App.Database.SaveDBDeviceModel(dBDeviceModel);
                             }
                         }
 

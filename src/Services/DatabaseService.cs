@@ -6,8 +6,7 @@ using System.Collections.Generic;
 namespace Quavefen.Services
 {
     /// <summary>
-    /// Synchronous wrapper over one SQLite connection; despite the Async suffixes every method
-    /// blocks the calling thread.
+    /// Synchronous wrapper over one SQLite connection; every method blocks the calling thread.
     /// </summary>
     public class DatabaseService
     {
@@ -34,7 +33,7 @@ namespace Quavefen.Services
         /// Get all device data by user.
         /// </summary>
         /// <param name="userID">UserID</param>
-        public List<DBDeviceModel> GetAllDBDeviceModelsByUserAsync(int userID)
+        public List<DBDeviceModel> GetAllDBDeviceModelsByUser(int userID)
         {
             return _database.Query<DBDeviceModel>("SELECT * FROM DBDeviceModel WHERE UserID = ?", userID);
         }
@@ -43,10 +42,10 @@ namespace Quavefen.Services
         /// Get all devices to be deleted by user.
         /// </summary>
         /// <param name="userID">UserID</param>
-        public List<DBDeviceModel> GetAllDBDeviceModelsToDeletedByUserAsync(int userID)
+        public List<DBDeviceModel> GetAllDBDeviceModelsToDeletedByUser(int userID)
         {
             // Rows flagged for backend deletion stay in the table until removed with
-            // DeleteDBDeviceModelAsync.
+            // DeleteDBDeviceModel.
             return _database.Query<DBDeviceModel>("SELECT * FROM DBDeviceModel WHERE UserID = ? AND ToBeDeletedFromBackend = ?", userID, true);
         }
 
@@ -54,7 +53,7 @@ namespace Quavefen.Services
         /// Get all devices to be patched by user.
         /// </summary>
         /// <param name="userID">UserID</param>
-        public List<DBDeviceModel> GetAllDBDeviceModelsToPatchedByUserAsync(int userID)
+        public List<DBDeviceModel> GetAllDBDeviceModelsToPatchedByUser(int userID)
         {
             return _database.Query<DBDeviceModel>("SELECT * FROM DBDeviceModel WHERE UserID = ? AND ToBePatchedFromBackend = ?", userID, true);
         }
@@ -64,7 +63,7 @@ namespace Quavefen.Services
         /// </summary>
         /// <param name="userID">UserID</param>
         /// <param name="serialNumber">serialNumber</param>
-        public DBDeviceModel GetDBDeviceModelBySerialNumberAndUserAsync(int userID, string serialNumber)
+        public DBDeviceModel GetDBDeviceModelBySerialNumberAndUser(int userID, string serialNumber)
         {
             // Returns null when no row matches; if several rows share the serial number, only the
             // first is returned.
@@ -75,7 +74,7 @@ namespace Quavefen.Services
         /// Get devices by serial number 
         /// </summary>
         /// <param name="serialNumber">serialNumber</param>
-        public DBDeviceModel GetDBDeviceModelBySerialNumberAsync(string serialNumber)
+        public DBDeviceModel GetDBDeviceModelBySerialNumber(string serialNumber)
         {
             // Matches across all users, so a device stored for another user on this phone can be
             // returned.
@@ -86,7 +85,7 @@ namespace Quavefen.Services
         /// Save device model to Database.
         /// </summary>
         /// <param name="dBDeviceModel">Device</param>
-        public int SaveDBDeviceModelAsync(DBDeviceModel dBDeviceModel)
+        public int SaveDBDeviceModel(DBDeviceModel dBDeviceModel)
         {
             // Id 0 marks an unsaved row, so Insert is used; any other Id is updated in place. Both
             // return the count of affected rows.
@@ -104,7 +103,7 @@ namespace Quavefen.Services
         /// Delete device model from Database.
         /// </summary>
         /// <param name="dBDeviceModel">Device</param>
-        public int DeleteDBDeviceModelAsync(DBDeviceModel dBDeviceModel)
+        public int DeleteDBDeviceModel(DBDeviceModel dBDeviceModel)
         {
             return _database.Delete(dBDeviceModel);
         }
@@ -117,7 +116,7 @@ namespace Quavefen.Services
         /// Save sonic model to Database.
         /// </summary>
         /// <param name="dbSonicModel">Sonic</param>
-        public int SaveDBSonicModelAsync(DBSonicModel dbSonicModel)
+        public int SaveDBSonicModel(DBSonicModel dbSonicModel)
         {
             if (dbSonicModel.Id != 0)
             {
@@ -133,7 +132,7 @@ namespace Quavefen.Services
         /// Get all DBSonicModel by user
         /// </summary>
         /// <param name="userID">User</param>
-        public List<DBSonicModel> GetAllDBSonicModelsByUserAsync(int userID)
+        public List<DBSonicModel> GetAllDBSonicModelsByUser(int userID)
         {
             return _database.Query<DBSonicModel>("SELECT * FROM DBSonicModel WHERE UserID=?", userID);
 
@@ -143,7 +142,7 @@ namespace Quavefen.Services
         /// Get all DBSonicModel by user not to be deleted. User.
         /// </summary>
         /// <param name="userID">User</param>
-        public List<DBSonicModel> GetAllDBSonicModelsByUserNotToBeDeletedAsync(int userID)
+        public List<DBSonicModel> GetAllDBSonicModelsByUserNotToBeDeleted(int userID)
         {
             // Lists pods that are still shown to the user, leaving out those waiting for backend
             // deletion.
@@ -174,7 +173,7 @@ namespace Quavefen.Services
         /// Get DBSonicModel by sonicID
         /// </summary>
         /// <param name="sonicID">SonicID</param>
-        public DBSonicModel GetDBSonicModelBySonicIDAsync(string sonicID)
+        public DBSonicModel GetDBSonicModelBySonicID(string sonicID)
         {
             // Not limited to a user; the first match is returned and null means no match.
             return _database.Table<DBSonicModel>().Where(i => i.SonicID == sonicID).FirstOrDefault();
@@ -184,7 +183,7 @@ namespace Quavefen.Services
         /// Get all sonic models to be deleted by user.
         /// </summary>
         /// <param name="userID">UserID</param>
-        public List<DBSonicModel> GetAllDBSonicModelsToDeletedByUserAsync(int userID)
+        public List<DBSonicModel> GetAllDBSonicModelsToDeletedByUser(int userID)
         {
             return _database.Query<DBSonicModel>("SELECT * FROM DBSonicModel WHERE UserID = ? AND ToBeDeletedFromBackend = ?", userID, true);
         }
@@ -193,7 +192,7 @@ namespace Quavefen.Services
         /// Delete Sonic model from Database.
         /// </summary>
         /// <param name="dBSonicModel">Sonic</param>
-        public int DeleteDBSonicModelAsync(DBSonicModel dBSonicModel)
+        public int DeleteDBSonicModel(DBSonicModel dBSonicModel)
         {
             return _database.Delete(dBSonicModel);
         }
@@ -203,7 +202,7 @@ namespace Quavefen.Services
         /// </summary>
         /// <param name="userID">UserID</param>
         /// <param name="sonicID">sonicID</param>
-        public DBSonicModel GetDBSonicModelBySonicIDAndUserAsync(int userID, string sonicID)
+        public DBSonicModel GetDBSonicModelBySonicIDAndUser(int userID, string sonicID)
         {
             return _database.Table<DBSonicModel>().Where(i => i.SonicID == sonicID && i.UserID == userID).FirstOrDefault();
         }
@@ -216,7 +215,7 @@ namespace Quavefen.Services
         /// Get all consunption events by user.
         /// </summary>
         /// <param name="userID">UserID</param>
-        public List<DBConsumptionEventModel> GetAllDBConsumptionEventModelsByUserAsync(int userID)
+        public List<DBConsumptionEventModel> GetAllDBConsumptionEventModelsByUser(int userID)
         {
             return _database.Query<DBConsumptionEventModel>("SELECT * FROM DBConsumptionEventModel WHERE UserID = ?", userID);
         }
@@ -225,7 +224,7 @@ namespace Quavefen.Services
         /// Get all consunption events By UserID and not backend synchronized.
         /// </summary>
         /// <param name="userID">UserID</param>
-        public List<DBConsumptionEventModel> GetAllDBConsumptionEventModelsByUserAndNotBackendSynchronisedAsync(int userID)
+        public List<DBConsumptionEventModel> GetAllDBConsumptionEventModelsByUserAndNotBackendSynchronised(int userID)
         {
             return _database.Query<DBConsumptionEventModel>("SELECT * FROM DBConsumptionEventModel WHERE UserID = ? And IsBackendSynchronized = ?", userID, false);
         }
@@ -234,7 +233,7 @@ namespace Quavefen.Services
         /// Get all consunption events by sonicID.
         /// </summary>
         /// <param name="sonicID">SonicID</param>
-        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsBySonicIDAsync(string sonicID)
+        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsBySonicID(string sonicID)
         {
             return _database.Query<DBConsumptionEventModel>("SELECT * FROM DBConsumptionEventModel WHERE SonicID = ?", sonicID);
         }
@@ -243,7 +242,7 @@ namespace Quavefen.Services
         /// Save consumption event model to Database.
         /// </summary>
         /// <param name="dbConsumptionEventModel">Consumption event</param>
-        public int SaveDBConsumptionEventModelAsync(DBConsumptionEventModel dbConsumptionEventModel)
+        public int SaveDBConsumptionEventModel(DBConsumptionEventModel dbConsumptionEventModel)
         {
             if (dbConsumptionEventModel.Id != 0)
             {
@@ -259,7 +258,7 @@ namespace Quavefen.Services
         /// Used to find an event already stored. All four fields must match exactly, so the same
         /// timestamp with a different duration counts as a separate event.
         /// </summary>
-        public DBConsumptionEventModel GetDBConsumptionEventModelBySonicIDTimestampDurationUserIDAsync(string sonicID, string timestamp, int duration, int userID)
+        public DBConsumptionEventModel GetDBConsumptionEventModelBySonicIDTimestampDurationUserID(string sonicID, string timestamp, int duration, int userID)
         {
             return _database.Table<DBConsumptionEventModel>().Where(i => i.SonicID == sonicID && i.Timestamp == timestamp && i.Duration == duration && i.UserID == userID).FirstOrDefault();
         }
@@ -269,7 +268,7 @@ namespace Quavefen.Services
         /// formatted as given. For a local date, events near midnight can fall on the neighbouring
         /// day. Example: 1700000000 is 2023-11-14 in UTC.
         /// </summary>
-        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByTimeUserAsync(DateTime dateTime, int userId)
+        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByTimeUser(DateTime dateTime, int userId)
         {
             // The year, month and day strings are compared as text, so the zero-padded formats
             // yyyy, MM and dd must match strftime's %Y, %m and %d.
@@ -279,12 +278,12 @@ namespace Quavefen.Services
         /// <summary>
         /// Same UTC month matching as the day query, without the day part.
         /// </summary>
-        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByMonthUserAsync(DateTime dateTime, int userId)
+        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByMonthUser(DateTime dateTime, int userId)
         {
             return _database.Query<DBConsumptionEventModel>("SELECT * FROM DBConsumptionEventModel WHERE strftime('%Y', Timestamp, 'unixepoch') = ? AND strftime('%m', Timestamp, 'unixepoch') = ? AND UserID=?", dateTime.ToString("yyyy"), dateTime.ToString("MM"), userId);
         }
 
-        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByTimeDeviceSerialNumberUserAsync(DateTime dateTime, string deviceSerialNumber, int userId)
+        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByTimeDeviceSerialNumberUser(DateTime dateTime, string deviceSerialNumber, int userId)
         {
             // A null or empty serial number, or the localized "all devices" label, drops the
             // device filter; the label check depends on the current UI language.
@@ -301,7 +300,7 @@ namespace Quavefen.Services
         /// <summary>
         /// Like the day query by device, but also limited to one pod.
         /// </summary>
-        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByTimeDeviceSerialNumberUserSonicAsync(DateTime dateTime, string deviceSerialNumber, int userID, string sonicID)
+        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByTimeDeviceSerialNumberUserSonic(DateTime dateTime, string deviceSerialNumber, int userID, string sonicID)
         {
             if (string.IsNullOrEmpty(deviceSerialNumber) || deviceSerialNumber == Resources.AppResources.SegmentedBarControlDevicesAll)
             {
@@ -316,7 +315,7 @@ namespace Quavefen.Services
         /// <summary>
         /// Month version of the device-filtered query; the same "all devices" rule applies.
         /// </summary>
-        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByMonthDeviceSerialNumberUserAsync(DateTime dateTime, string deviceSerialNumber, int userID)
+        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByMonthDeviceSerialNumberUser(DateTime dateTime, string deviceSerialNumber, int userID)
         {
             if (string.IsNullOrEmpty(deviceSerialNumber) || deviceSerialNumber == Resources.AppResources.SegmentedBarControlDevicesAll)
             {
@@ -331,7 +330,7 @@ namespace Quavefen.Services
         /// <summary>
         /// Month version limited to one pod, with the same "all devices" rule.
         /// </summary>
-        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByMonthDeviceSerialNumberUserSonicAsync(DateTime dateTime, string deviceSerialNumber, int userID, string sonicID)
+        public List<DBConsumptionEventModel> GetDBConsumptionEventModelsByMonthDeviceSerialNumberUserSonic(DateTime dateTime, string deviceSerialNumber, int userID, string sonicID)
         {
             if (string.IsNullOrEmpty(deviceSerialNumber) || deviceSerialNumber == Resources.AppResources.SegmentedBarControlDevicesAll)
             {

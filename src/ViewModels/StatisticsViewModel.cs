@@ -291,7 +291,7 @@ namespace Quavefen.ViewModels
                 foreach (var day in daysRange)
                 {
                     // int.Parse throws if the stored userID is missing or empty.
-                    foreach (var eventModel in App.Database.GetDBConsumptionEventModelsByTimeUserAsync(day, int.Parse(_userIDPreferences)))
+                    foreach (var eventModel in App.Database.GetDBConsumptionEventModelsByTimeUser(day, int.Parse(_userIDPreferences)))
                     {
                         // Each SonicID is added at most once.
                         if (string.IsNullOrEmpty(_sonicsUsedInThePeriod.Where(x => x == eventModel.SonicID).FirstOrDefault()))
@@ -314,7 +314,7 @@ namespace Quavefen.ViewModels
                 // handed to the month query, which picks the month it falls in.
                 foreach (var month in Enumerable.Range(0, 12).Select(i => DateTime.Now.Date.AddMonths(-i)).ToArray())
                 {
-                    foreach (var eventModel in App.Database.GetDBConsumptionEventModelsByMonthUserAsync(month, int.Parse(_userIDPreferences)))
+                    foreach (var eventModel in App.Database.GetDBConsumptionEventModelsByMonthUser(month, int.Parse(_userIDPreferences)))
                     {
                         if (string.IsNullOrEmpty(_sonicsUsedInThePeriod.Where(x => x == eventModel.SonicID).FirstOrDefault()))
                         {
@@ -516,11 +516,11 @@ namespace Quavefen.ViewModels
                     // events.
                     if (_sonicSelected != null)
                     {
-                        daysEvents = App.Database.GetDBConsumptionEventModelsByTimeDeviceSerialNumberUserSonicAsync(day, CurrentDeviceFilter, int.Parse(_userIDPreferences), _sonicSelected.SonicID);
+                        daysEvents = App.Database.GetDBConsumptionEventModelsByTimeDeviceSerialNumberUserSonic(day, CurrentDeviceFilter, int.Parse(_userIDPreferences), _sonicSelected.SonicID);
                     }
                     else
                     {
-                        daysEvents = App.Database.GetDBConsumptionEventModelsByTimeDeviceSerialNumberUserAsync(day, CurrentDeviceFilter, int.Parse(_userIDPreferences));
+                        daysEvents = App.Database.GetDBConsumptionEventModelsByTimeDeviceSerialNumberUser(day, CurrentDeviceFilter, int.Parse(_userIDPreferences));
                     }
 
                     foreach (var eventModel in daysEvents)
@@ -548,11 +548,11 @@ namespace Quavefen.ViewModels
 
                     if (_sonicSelected != null)
                     {
-                        monthEvents = App.Database.GetDBConsumptionEventModelsByMonthDeviceSerialNumberUserSonicAsync(month, CurrentDeviceFilter, int.Parse(_userIDPreferences), _sonicSelected.SonicID);
+                        monthEvents = App.Database.GetDBConsumptionEventModelsByMonthDeviceSerialNumberUserSonic(month, CurrentDeviceFilter, int.Parse(_userIDPreferences), _sonicSelected.SonicID);
                     }
                     else
                     {
-                        monthEvents = App.Database.GetDBConsumptionEventModelsByMonthDeviceSerialNumberUserAsync(month, CurrentDeviceFilter, int.Parse(_userIDPreferences));
+                        monthEvents = App.Database.GetDBConsumptionEventModelsByMonthDeviceSerialNumberUser(month, CurrentDeviceFilter, int.Parse(_userIDPreferences));
                     }
 
                     foreach (var eventModel in monthEvents)
@@ -666,7 +666,7 @@ namespace Quavefen.ViewModels
             // IDs with no stored sonic record are skipped.
             foreach (var item in _sonicsUsedInThePeriod)
             {
-                var dbSonicModel = App.Database.GetDBSonicModelBySonicIDAsync(item);
+                var dbSonicModel = App.Database.GetDBSonicModelBySonicID(item);
 
                 if (dbSonicModel != null)
                 {

@@ -34,7 +34,7 @@ namespace Quavefen.Tests
         public void ListAfterLoginShowsBackEndAndStoredDevicesAndRefreshReconnects()
         {
             BackEnd(Brown, "BR");
-            new DatabaseService().SaveDBDeviceModelAsync(new DBDeviceModel { UserID = 1, SerialNumber = Blue, Uuid = Blue, SkuCode = "BL" });
+            new DatabaseService().SaveDBDeviceModel(new DBDeviceModel { UserID = 1, SerialNumber = Blue, Uuid = Blue, SkuCode = "BL" });
             AppHarness.Launch();
             var login = (LoginViewModel)AppHarness.WaitFor<LoginPage>().BindingContext;
             login.UserForm.Email.Value = "user@example.com";
@@ -143,12 +143,12 @@ namespace Quavefen.Tests
             Assert.False(blue.IsPaired);
             var row = Stored(Blue);
             row.IsPaired = true; // stored as paired: the search ends in the error state
-            App.Database.SaveDBDeviceModelAsync(row);
+            App.Database.SaveDBDeviceModel(row);
             blue.PairDeviceCommand.Execute(null);
             var scan = Scan();
             Assert.True(Pump(() => scan.IsError && scan.IsRetryButtonVisible));
             row.IsPaired = false;
-            App.Database.SaveDBDeviceModelAsync(row);
+            App.Database.SaveDBDeviceModel(row);
             scan.RetryCommand.Execute(null);
             Finish(scan);
             AppHarness.WaitFor<DevicesPage>();
@@ -182,7 +182,7 @@ namespace Quavefen.Tests
 
         static SimulatedDevice Sim(string serial) => SimulatedRadio.Devices.First(d => d.SerialNumber == serial);
 
-        static DBDeviceModel Stored(string serial) => App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(1, serial);
+        static DBDeviceModel Stored(string serial) => App.Database.GetDBDeviceModelBySerialNumberAndUser(1, serial);
 
         static void BackEnd(string serial, string sku)
         {

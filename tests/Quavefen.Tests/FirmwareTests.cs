@@ -90,7 +90,7 @@ namespace Quavefen.Tests
 
         static bool Pump(Func<bool> condition) => AppHarness.Pump(condition);
 
-        static DBDeviceModel Stored() => App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(1, Blue);
+        static DBDeviceModel Stored() => App.Database.GetDBDeviceModelBySerialNumberAndUser(1, Blue);
 
         /// <summary>Blue device bonded and registered with 1.1.0; launched logged in; its model once listed (before the start-up sync ends).</summary>
         static BLEDeviceModel Start()

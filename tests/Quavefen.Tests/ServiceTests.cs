@@ -124,21 +124,21 @@ namespace Quavefen.Tests
                 Store.Devices.Add(new ApiServer.CustomerDevice { SerialNumber = kept, CustomerID = "1" });
                 Store.Pods.Add(new ApiServer.CustomerPod { PodId = "S-722", UserID = 1 });
             }
-            App.Database.SaveDBDeviceModelAsync(new DBDeviceModel { UserID = 1, SerialNumber = gone, ToBeDeletedFromBackend = true });
-            App.Database.SaveDBDeviceModelAsync(new DBDeviceModel { UserID = 1, SerialNumber = kept, FirmwareVersion = "1.2.0", ToBePatchedFromBackend = true });
-            App.Database.SaveDBSonicModelAsync(new DBSonicModel { UserID = 1, SonicID = "S-721", DeviceSerialNumber = kept });
-            App.Database.SaveDBSonicModelAsync(new DBSonicModel { UserID = 1, SonicID = "S-722", IsBackendActivated = true, ToBeDeletedFromBackend = true });
-            App.Database.SaveDBConsumptionEventModelAsync(new DBConsumptionEventModel { UserID = 1, SonicID = "S-721", Timestamp = "1700000000", Duration = 800 });
+            App.Database.SaveDBDeviceModel(new DBDeviceModel { UserID = 1, SerialNumber = gone, ToBeDeletedFromBackend = true });
+            App.Database.SaveDBDeviceModel(new DBDeviceModel { UserID = 1, SerialNumber = kept, FirmwareVersion = "1.2.0", ToBePatchedFromBackend = true });
+            App.Database.SaveDBSonicModel(new DBSonicModel { UserID = 1, SonicID = "S-721", DeviceSerialNumber = kept });
+            App.Database.SaveDBSonicModel(new DBSonicModel { UserID = 1, SonicID = "S-722", IsBackendActivated = true, ToBeDeletedFromBackend = true });
+            App.Database.SaveDBConsumptionEventModel(new DBConsumptionEventModel { UserID = 1, SonicID = "S-721", Timestamp = "1700000000", Duration = 800 });
 
             var sync = SyncHelper.SynchronizeAsync();
             Assert.True(AppHarness.Pump(() => sync.IsCompleted, 30));
             Assert.Null(sync.Exception);
 
-            Assert.Null(App.Database.GetDBDeviceModelBySerialNumberAsync(gone));
-            Assert.False(App.Database.GetDBDeviceModelBySerialNumberAsync(kept).ToBePatchedFromBackend);
-            Assert.True(App.Database.GetDBSonicModelBySonicIDAsync("S-721").IsBackendActivated);
-            Assert.Null(App.Database.GetDBSonicModelBySonicIDAsync("S-722"));
-            Assert.True(App.Database.GetDBConsumptionEventModelsBySonicIDAsync("S-721").Single().IsBackendSynchronized);
+            Assert.Null(App.Database.GetDBDeviceModelBySerialNumber(gone));
+            Assert.False(App.Database.GetDBDeviceModelBySerialNumber(kept).ToBePatchedFromBackend);
+            Assert.True(App.Database.GetDBSonicModelBySonicID("S-721").IsBackendActivated);
+            Assert.Null(App.Database.GetDBSonicModelBySonicID("S-722"));
+            Assert.True(App.Database.GetDBConsumptionEventModelsBySonicID("S-721").Single().IsBackendSynchronized);
             Assert.Equal(("1.2.0", false), (Store.Devices.Single(d => d.SerialNumber == kept).FirmwareVersion, Store.Devices.Any(d => d.SerialNumber == gone)));
             Assert.Equal((kept, false), (Store.Pods.Single(p => p.PodId == "S-721").DeviceSnActivation, Store.Pods.Any(p => p.PodId == "S-722")));
             Assert.Contains(Store.ConsumptionEvents, e => e.PodId == "S-721" && e.Timestamp == 1700000000 && e.Duration == 800);

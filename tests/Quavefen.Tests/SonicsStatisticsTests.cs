@@ -45,12 +45,12 @@ namespace Quavefen.Tests
         }
 
         static void Sonic(string id, string flavor = "5", string strength = "11") =>
-            App.Database.SaveDBSonicModelAsync(new DBSonicModel { UserID = 1, SonicID = id, FlavorCode = flavor, StrengthCode = strength, IsBackendActivated = true });
+            App.Database.SaveDBSonicModel(new DBSonicModel { UserID = 1, SonicID = id, FlavorCode = flavor, StrengthCode = strength, IsBackendActivated = true });
 
         static long At(int daysAgo) => new DateTimeOffset(DateTime.Today.AddDays(-daysAgo).AddHours(12).Ticks, TimeSpan.Zero).ToUnixTimeSeconds();
 
         static void Puff(string sonic, int daysAgo, int ms, string serial = Serial) =>
-            App.Database.SaveDBConsumptionEventModelAsync(new DBConsumptionEventModel { UserID = 1, SonicID = sonic, DeviceSerialNumber = serial, Timestamp = At(daysAgo).ToString(), Duration = ms, IsBackendSynchronized = true });
+            App.Database.SaveDBConsumptionEventModel(new DBConsumptionEventModel { UserID = 1, SonicID = sonic, DeviceSerialNumber = serial, Timestamp = At(daysAgo).ToString(), Duration = ms, IsBackendSynchronized = true });
 
         static void Sync(Func<bool> done)
         {
@@ -58,9 +58,9 @@ namespace Quavefen.Tests
             Assert.True(Pump(() => sync.IsCompleted && done()));
         }
 
-        static List<DBConsumptionEventModel> Events() => App.Database.GetDBConsumptionEventModelsBySonicIDAsync(Pod);
+        static List<DBConsumptionEventModel> Events() => App.Database.GetDBConsumptionEventModelsBySonicID(Pod);
 
-        static DBSonicModel Row() => App.Database.GetDBSonicModelBySonicIDAndUserAsync(1, Pod);
+        static DBSonicModel Row() => App.Database.GetDBSonicModelBySonicIDAndUser(1, Pod);
 
         static string Info(StatisticsViewModel vm) => vm.Sonics.Single(s => s.SonicID == Pod).InformationDisplayed;
 
@@ -77,7 +77,7 @@ namespace Quavefen.Tests
         public void DeviceSonicAndPuffsAreStoredActivatedPostedAndPulled()
         {
             Start(withDevice: true);
-            Assert.True(Pump(() => Events().Count == 8 && App.Database.GetDBConsumptionEventModelsBySonicIDAsync(SecondPod).Count == 1));
+            Assert.True(Pump(() => Events().Count == 8 && App.Database.GetDBConsumptionEventModelsBySonicID(SecondPod).Count == 1));
 
             Sync(() => Store.Pods.Any(p => p.PodId == Pod && p.UserID == 1) && Store.ConsumptionEvents.Count(e => e.PodId == Pod) == 8);
             Assert.True(Row().IsBackendActivated);

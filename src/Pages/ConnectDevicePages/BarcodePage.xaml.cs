@@ -52,7 +52,7 @@ namespace Quavefen.Pages.ConnectDevicePages
                 string serialNumber = scannedCode.Substring(0, scannedCode.Length - 3);
                 // Throws if no numeric "userID" preference is saved, since int.Parse of an empty
                 // string fails.
-                DBDeviceModel dbDeviceModelExist = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(int.Parse(_userIDPreferences), serialNumber);
+                DBDeviceModel dbDeviceModelExist = App.Database.GetDBDeviceModelBySerialNumberAndUser(int.Parse(_userIDPreferences), serialNumber);
                 if (dbDeviceModelExist == null)
                 {
                     // Stops analysis before leaving the page so no result arrives during
@@ -70,7 +70,7 @@ namespace Quavefen.Pages.ConnectDevicePages
                         _isResultPending = false;
                         // The pending-deletion record is removed locally before setup runs again;
                         // the instructions page receives true to mark a re-add.
-                        App.Database.DeleteDBDeviceModelAsync(dbDeviceModelExist);
+                        App.Database.DeleteDBDeviceModel(dbDeviceModelExist);
                         await Navigation.PushAsync(new InstructionsPage(result.Text, true));
                     }
                     else

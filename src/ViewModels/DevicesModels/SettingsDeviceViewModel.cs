@@ -101,11 +101,11 @@ namespace Quavefen.ViewModels.DevicesModels
                 var result = await UserDialogs.Instance.ConfirmAsync(confirmConfig);
                 if (result)
                 {
-                    var deviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(int.Parse(_userIDPreferences),BLEDeviceModel.SerialNumber);
+                    var deviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUser(int.Parse(_userIDPreferences),BLEDeviceModel.SerialNumber);
                     if (deviceModel != null)
                     {
                         deviceModel.ToBeDeletedFromBackend = true;
-                        App.Database.SaveDBDeviceModelAsync(deviceModel);
+                        App.Database.SaveDBDeviceModel(deviceModel);
 
                         var deviceToDelete = _bleService.BLEDeviceModels.FirstOrDefault(d => d.SerialNumber == deviceModel.SerialNumber);
                         await _bleService.RemoveDeviceModelAsync(deviceToDelete);

@@ -168,7 +168,7 @@ namespace Quavefen.ViewModels.ScanDeviceModels
             {
                 // int.Parse throws when no "userID" preference is stored, so a signed-in user is
                 // required on every path that reads it.
-                var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
+                var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUser(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
                 if (dBDeviceModel != null)
                 {
                     // Devices marked IsFromBackend stay in the service list; only devices added on
@@ -287,7 +287,7 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                         // nothing and falls through to the firmware check and modal close.
                         if (response.ErrorResponseModel.Code == 5)
                         {
-                            var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
+                            var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUser(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
                             if (dBDeviceModel == null)
                             {
                                 // Se desconecta y se borra el dispositivo de la lista
@@ -590,7 +590,7 @@ namespace Quavefen.ViewModels.ScanDeviceModels
         /// </summary>
         private DBDeviceModel SaveBLEDeviceInDB()
         {
-            var deviceExist = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
+            var deviceExist = App.Database.GetDBDeviceModelBySerialNumberAndUser(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
             if (deviceExist == null)
             {
                 var dBDeviceModel = new DBDeviceModel()
@@ -621,7 +621,7 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                     dBDeviceModel.IsFromBackend = false;
                 }
 
-                if (App.Database.SaveDBDeviceModelAsync(dBDeviceModel) == 1)
+                if (App.Database.SaveDBDeviceModel(dBDeviceModel) == 1)
                 {
                     // Assumes the connected device is in the service list; FirstOrDefault
                     // returning null would throw on the next line.
@@ -656,7 +656,7 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                     deviceExist.IsFromBackend = false;
                 }
 
-                if (App.Database.SaveDBDeviceModelAsync(deviceExist) == 1)
+                if (App.Database.SaveDBDeviceModel(deviceExist) == 1)
                 {
                     // Matched on Uuid here rather than GuidId, because the stored record's GuidId
                     // was just overwritten with the current device id.
@@ -716,7 +716,7 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                 // so a rejected match does not resume scanning.
                 _bleService.StopScanning();
                 
-                var deviceExist = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(int.Parse(_userIDPreferences), args.Device.Name);
+                var deviceExist = App.Database.GetDBDeviceModelBySerialNumberAndUser(int.Parse(_userIDPreferences), args.Device.Name);
                 // Connect only when this user has no stored record and nothing is connected yet,
                 // or when a stored record exists but is not paired. A device already stored and
                 // paired is not connected, and the search ends in the error state.
@@ -770,7 +770,7 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                 // name but a different Id is ignored.
                 if (_currentDeviceConnected.Device.Id == args.Device.Id)
                 {
-                    var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
+                    var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUser(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
                     if (dBDeviceModel != null)
                     {
                         if (!dBDeviceModel.IsFromBackend)
@@ -804,7 +804,7 @@ namespace Quavefen.ViewModels.ScanDeviceModels
 
                 if (_currentDeviceConnected.Device.Id == args.Device.Id)
                 {
-                    var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUserAsync(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
+                    var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumberAndUser(int.Parse(_userIDPreferences), _currentDeviceConnected.Device.Name);
                     if (dBDeviceModel != null)
                     {
                         if (!dBDeviceModel.IsFromBackend)

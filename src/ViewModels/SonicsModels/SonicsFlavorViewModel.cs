@@ -282,10 +282,10 @@ namespace Quavefen.ViewModels.SonicsModels
 				if (resConfirm)
                 {
 					/* Update db */
-					DBSonicModel updatedSonicModel = App.Database.GetDBSonicModelBySonicIDAndUserAsync(int.Parse(_userIDPreferences),_sonicSelected.SonicID);
+					DBSonicModel updatedSonicModel = App.Database.GetDBSonicModelBySonicIDAndUser(int.Parse(_userIDPreferences),_sonicSelected.SonicID);
 					if (updatedSonicModel != null) {
 						updatedSonicModel.ToBeDeletedFromBackend = true;
-						App.Database.SaveDBSonicModelAsync(updatedSonicModel);
+						App.Database.SaveDBSonicModel(updatedSonicModel);
 
 						/* Update receive SonicGruop */
 						var delete = _sonicsGroupModelReceived.Sonics.Single(r => r.SonicID == updatedSonicModel.SonicID);
@@ -349,7 +349,7 @@ namespace Quavefen.ViewModels.SonicsModels
                     _sonicsGroupModelReceived.Sonics[i].Padding = new Thickness(12.5, 20, 25, 5);
                 }
 
-                List<DBConsumptionEventModel> consumptionEventModel = App.Database.GetDBConsumptionEventModelsBySonicIDAsync(_sonicsGroupModelReceived.Sonics[i].SonicID);
+                List<DBConsumptionEventModel> consumptionEventModel = App.Database.GetDBConsumptionEventModelsBySonicID(_sonicsGroupModelReceived.Sonics[i].SonicID);
                 // Total puff duration as a percentage of Constants.sonicDurationMax. For example,
                 // a sum of 300 with a maximum of 600 gives 50. It can go over 100 and is clamped
                 // below.

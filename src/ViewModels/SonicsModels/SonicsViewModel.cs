@@ -203,7 +203,7 @@ namespace Quavefen.ViewModels.SonicsModels
         {
 
             /* Get all DBSonicModels for user */
-            List<DBSonicModel> dbSonicModelList = App.Database.GetAllDBSonicModelsByUserNotToBeDeletedAsync(Convert.ToInt32(_userIDPreferences));
+            List<DBSonicModel> dbSonicModelList = App.Database.GetAllDBSonicModelsByUserNotToBeDeleted(Convert.ToInt32(_userIDPreferences));
 
             ObservableCollection<SonicsGroupModel> newSonicsGroupModels = new ObservableCollection<SonicsGroupModel>();
 

@@ -56,17 +56,17 @@ namespace Quavefen.Models
             }
         }
 
-        private string _sonicDeviceNumber;
+        private string _deviceSerialNumber;
         public string DeviceSerialNumber
         {
-            get { return _sonicDeviceNumber; }
+            get { return _deviceSerialNumber; }
             set
             {
                 // Ordinal comparison treats null and empty as different, so switching between them
                 // still raises a change.
-                if (!string.Equals(_sonicDeviceNumber, value, StringComparison.Ordinal))
+                if (!string.Equals(_deviceSerialNumber, value, StringComparison.Ordinal))
                 {
-                    this._sonicDeviceNumber = value;
+                    this._deviceSerialNumber = value;
                     NotifyPropertyChanged();
                 }
             }

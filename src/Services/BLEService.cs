@@ -234,11 +234,11 @@ namespace Quavefen.Services
                         }
                         else
                         {
-                            IDevice isDeviceConnectedOrPairedForAndroid = devicesConnectedOrPairedForAndroid.FirstOrDefault(x => x.Name == newdbDeviceModel.SerialNumber);
+                            IDevice connectedOrPairedDevice = devicesConnectedOrPairedForAndroid.FirstOrDefault(x => x.Name == newdbDeviceModel.SerialNumber);
 
-                            if (isDeviceConnectedOrPairedForAndroid != null)
+                            if (connectedOrPairedDevice != null)
                             {
-                                newdbDeviceModel.GuidId = isDeviceConnectedOrPairedForAndroid.Id;
+                                newdbDeviceModel.GuidId = connectedOrPairedDevice.Id;
                                 newdbDeviceModel.IsPaired = true;
                             }
                             else
@@ -276,12 +276,12 @@ namespace Quavefen.Services
                                 }
                                 else
                                 {
-                                    IDevice isDeviceConnectedOrPairedForAndroid = devicesConnectedOrPairedForAndroid.FirstOrDefault(x => x.Name == dBDeviceModelFound.SerialNumber);
+                                    IDevice connectedOrPairedDevice = devicesConnectedOrPairedForAndroid.FirstOrDefault(x => x.Name == dBDeviceModelFound.SerialNumber);
 
-                                    if (isDeviceConnectedOrPairedForAndroid != null)
+                                    if (connectedOrPairedDevice != null)
                                     {
                                         dBDeviceModelFound.IsPaired = true;
-                                        dBDeviceModelFound.GuidId = isDeviceConnectedOrPairedForAndroid.Id;
+                                        dBDeviceModelFound.GuidId = connectedOrPairedDevice.Id;
                                     }
                                     else
                                     {
@@ -527,10 +527,10 @@ namespace Quavefen.Services
 
             try
             {
-                var tasktest = Adapter.ConnectToDeviceAsync(bleDeviceModel.Device, new ConnectParameters(forceBleTransport: true), tokenSource.Token);
+                var connectTask = Adapter.ConnectToDeviceAsync(bleDeviceModel.Device, new ConnectParameters(forceBleTransport: true), tokenSource.Token);
 
-                var completedTask = await Task.WhenAny(tasktest, Task.Delay(Constants.timeoutConnectingBLE));
-                if (completedTask == tasktest)
+                var completedTask = await Task.WhenAny(connectTask, Task.Delay(Constants.timeoutConnectingBLE));
+                if (completedTask == connectTask)
                 {
                     if (completedTask.IsFaulted)
                     {

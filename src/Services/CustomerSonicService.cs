@@ -43,19 +43,19 @@ namespace Quavefen.Services
                     httpClient.BaseAddress = new Uri(Constants.apiBaseUrl);
                     httpClient.DefaultRequestHeaders.Authorization = authenticationHeaderValue;
 
-                    HttpResponseMessage message = await httpClient.GetAsync(Constants.getSonicEndpoint + Xamarin.Essentials.Preferences.Get("userID", string.Empty));
-                    string responseMessage = await message.Content.ReadAsStringAsync();    
+                    HttpResponseMessage responseMessage = await httpClient.GetAsync(Constants.getSonicEndpoint + Xamarin.Essentials.Preferences.Get("userID", string.Empty));
+                    string responseContent = await responseMessage.Content.ReadAsStringAsync();    
 
                     CustomerSonicListResponseModel customerSonicListResponse = new CustomerSonicListResponseModel();
 
                     // A failed status with the unauthenticated code, or with an empty code, is
                     // turned into HttpRequestException so the retry wrapper refreshes the token;
                     // any other error code is returned to the caller inside ErrorResponseModel.
-                    if (!message.IsSuccessStatusCode)
+                    if (!responseMessage.IsSuccessStatusCode)
                     {
                         // An empty or JSON null body gives no code and is retried below; a
                         // non-JSON body throws here, and that exception is not retried.
-                        string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage)?.Code.ToString();
+                        string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(errorCode))
                         {
                             if (errorCode == Constants.unauthenticedTokenErrorCode)
@@ -64,7 +64,7 @@ namespace Quavefen.Services
                             }
                             else
                             {
-                                customerSonicListResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage);
+                                customerSonicListResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent);
                             }
                         }
                         else
@@ -76,7 +76,7 @@ namespace Quavefen.Services
                     {
                         try
                         {
-                            customerSonicListResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<CustomerSonicListResponseModel>(responseMessage);
+                            customerSonicListResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<CustomerSonicListResponseModel>(responseContent);
                         }
                         catch (Exception ex)
                         {
@@ -112,18 +112,18 @@ namespace Quavefen.Services
                     var content = new StringContent(postCustomerSonicRequest, Encoding.UTF8, "application/json");
                     httpClient.BaseAddress = new Uri(Constants.apiBaseUrl);
                     httpClient.DefaultRequestHeaders.Authorization = authenticationHeaderValue;
-                    HttpResponseMessage message = await httpClient.PostAsync(Constants.activateSonicEndpoint, content);
-                    string responseMessage = await message.Content.ReadAsStringAsync();
+                    HttpResponseMessage responseMessage = await httpClient.PostAsync(Constants.activateSonicEndpoint, content);
+                    string responseContent = await responseMessage.Content.ReadAsStringAsync();
 
                     ActivateCustomerSonicResponse activateCustomerSonicResponse = new ActivateCustomerSonicResponse();
 
                     // Only the unauthenticated code and an empty code throw; for other codes the
                     // error model is kept and returned like a normal result.
-                    if (!message.IsSuccessStatusCode)
+                    if (!responseMessage.IsSuccessStatusCode)
                     {
                         try
                         {
-                            activateCustomerSonicResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage);
+                            activateCustomerSonicResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent);
                             if (!string.IsNullOrEmpty(activateCustomerSonicResponse.ErrorResponseModel?.Code.ToString()))
                             {
                                 if (activateCustomerSonicResponse.ErrorResponseModel.Code.ToString() == Constants.unauthenticedTokenErrorCode)
@@ -146,7 +146,7 @@ namespace Quavefen.Services
                     {
                         try
                         {
-                            activateCustomerSonicResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<ActivateCustomerSonicResponse>(responseMessage);
+                            activateCustomerSonicResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<ActivateCustomerSonicResponse>(responseContent);
                         }
                         catch (Exception ex)
                         {
@@ -170,11 +170,11 @@ namespace Quavefen.Services
             {
                 using (var httpClient = new HttpClient())
                 {
-                    string postCustomerSonicRequest = Newtonsoft.Json.JsonConvert.SerializeObject(new { podID = dbSonicModel.SonicID, userID = int.Parse(_userIDPreferences).ToString() });
+                    string deleteCustomerSonicRequest = Newtonsoft.Json.JsonConvert.SerializeObject(new { podID = dbSonicModel.SonicID, userID = int.Parse(_userIDPreferences).ToString() });
 
                     var authenticationHeaderValue = new AuthenticationHeaderValue("Bearer", RESTService.BearerToken);
 
-                    var content = new StringContent(postCustomerSonicRequest, Encoding.UTF8, "application/json");
+                    var content = new StringContent(deleteCustomerSonicRequest, Encoding.UTF8, "application/json");
                     httpClient.BaseAddress = new Uri(Constants.apiBaseUrl);
                     httpClient.DefaultRequestHeaders.Authorization = authenticationHeaderValue;
 
@@ -186,29 +186,29 @@ namespace Quavefen.Services
                     };
 
 
-                    HttpResponseMessage message = await httpClient.SendAsync(request);
-                    string responseMessage = await message.Content.ReadAsStringAsync();
+                    HttpResponseMessage responseMessage = await httpClient.SendAsync(request);
+                    string responseContent = await responseMessage.Content.ReadAsStringAsync();
                     // The result of this parse is discarded; it only throws early when the body is
                     // not valid JSON for this type.
-                    Newtonsoft.Json.JsonConvert.DeserializeObject<DeleteCustomerSonicResponse>(responseMessage);
+                    Newtonsoft.Json.JsonConvert.DeserializeObject<DeleteCustomerSonicResponse>(responseContent);
                     DeleteCustomerSonicResponse deleteCustomerSonicResponse = new DeleteCustomerSonicResponse();
 
-                    if (!message.IsSuccessStatusCode)
+                    if (!responseMessage.IsSuccessStatusCode)
                     {
 
-                        string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage)?.Code.ToString();
+                        string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(errorCode))
                         {
                             if (errorCode == Constants.unauthenticedTokenErrorCode)
                             {
                                 // The error model set here is lost because the exception is thrown
                                 // right after; the retry path re-runs the whole request.
-                                deleteCustomerSonicResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage);
+                                deleteCustomerSonicResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent);
                                 throw new HttpRequestException();
                             }
                             else
                             {
-                                deleteCustomerSonicResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseMessage);
+                                deleteCustomerSonicResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent);
                             }
                         }
                         else
@@ -218,7 +218,7 @@ namespace Quavefen.Services
                     }
                     else
                     {
-                        deleteCustomerSonicResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<DeleteCustomerSonicResponse>(responseMessage);
+                        deleteCustomerSonicResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<DeleteCustomerSonicResponse>(responseContent);
                     }
 
                     return deleteCustomerSonicResponse;

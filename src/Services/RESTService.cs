@@ -168,15 +168,15 @@ namespace Quavefen.Services
                 var content = new StringContent(JsonConvert.SerializeObject(new { email, source = Constants.sourceInitiatePasswordReset }), Encoding.UTF8, "application/json");
 
                 HttpResponseMessage response = await _httpClient.PostAsync(Constants.initiatePasswordResetEndpoint, content);
-                string loginResponse = await response.Content.ReadAsStringAsync();
+                string responseContent = await response.Content.ReadAsStringAsync();
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    initiatePasswordResetResponse = JsonConvert.DeserializeObject<InitiatePasswordResetResponse>(loginResponse);
+                    initiatePasswordResetResponse = JsonConvert.DeserializeObject<InitiatePasswordResetResponse>(responseContent);
                 }
                 else
                 {
-                    initiatePasswordResetResponse.ErrorResponseModel = JsonConvert.DeserializeObject<ErrorResponseModel>(loginResponse);
+                    initiatePasswordResetResponse.ErrorResponseModel = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent);
                 }
 
                 return initiatePasswordResetResponse;
@@ -203,15 +203,15 @@ namespace Quavefen.Services
                 var content = new StringContent(JsonConvert.SerializeObject(new { requestID = resetPasswordFormModel.RequestID, token = resetPasswordFormModel.Token, newPassword = resetPasswordFormModel.Password.Value }), Encoding.UTF8, "application/json");
 
                 HttpResponseMessage response = await _httpClient.PostAsync(Constants.resetPasswordEndpoint, content);
-                string loginResponse = await response.Content.ReadAsStringAsync();
+                string responseContent = await response.Content.ReadAsStringAsync();
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    resetPasswordResponse = JsonConvert.DeserializeObject<ResetPasswordResponse>(loginResponse);
+                    resetPasswordResponse = JsonConvert.DeserializeObject<ResetPasswordResponse>(responseContent);
                 }
                 else
                 {
-                    resetPasswordResponse.ErrorResponseModel = JsonConvert.DeserializeObject<ErrorResponseModel>(loginResponse);
+                    resetPasswordResponse.ErrorResponseModel = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent);
                 }
 
                 return resetPasswordResponse;

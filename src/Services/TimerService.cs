@@ -12,23 +12,23 @@ namespace Quavefen.Services
         private readonly TimeSpan _timespan;
         private readonly System.Action _callback;
 
-        private CancellationTokenSource _cancellationToken;
+        private CancellationTokenSource _cancellationTokenSource;
         public TimerService(TimeSpan timespan, System.Action callback)
         {
             this._timespan = timespan;
             this._callback = callback;
-            this._cancellationToken = new CancellationTokenSource();
+            this._cancellationTokenSource = new CancellationTokenSource();
         }
 
         public void Start()
         {
             // Each timer keeps the token source it started with, so Stop cancels only the timers
             // already started, and a later Start gets a fresh source.
-            var ct = _cancellationToken;
+            var cts = _cancellationTokenSource;
             Device.StartTimer(_timespan,
                  () =>
                  {
-                     if (ct.IsCancellationRequested) return false;
+                     if (cts.IsCancellationRequested) return false;
                      this._callback.Invoke();
                      return true;
                  });
@@ -38,7 +38,7 @@ namespace Quavefen.Services
         {
             // The swap happens before the cancel, so a Start racing with Stop gets the new source
             // and is not cancelled.
-            CancellationTokenSource cts = Interlocked.Exchange(ref _cancellationToken, new CancellationTokenSource());       
+            CancellationTokenSource cts = Interlocked.Exchange(ref _cancellationTokenSource, new CancellationTokenSource());       
             cts.Cancel();
         }
     }

@@ -142,7 +142,7 @@ namespace Quavefen.ViewModels.LoginModels
         }
 
         private string requestId;
-        public string _requestID
+        public string RequestID
         {
             get => requestId;
             set
@@ -200,7 +200,7 @@ namespace Quavefen.ViewModels.LoginModels
             _passwordEntry = passwordEntry;
             // The request id has to be set before InitValidateCommand, which copies it into the
             // new form model.
-            _requestID = requestID;
+            RequestID = requestID;
             InitBackBtnCommand();
             InitValidateCommand();
             InitShowHidePasswordBtnCommand();
@@ -216,7 +216,7 @@ namespace Quavefen.ViewModels.LoginModels
         private void InitValidateCommand()
         {
             ResetPasswordForm = new ResetPasswordFormModel();
-            ResetPasswordForm.RequestID = _requestID;
+            ResetPasswordForm.RequestID = RequestID;
             // Validation always runs first; the reset request goes out only when both the code and
             // the password pass.
             ValidateCommand = new Command(() =>

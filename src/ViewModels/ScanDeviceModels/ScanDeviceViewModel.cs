@@ -256,8 +256,8 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                     // The SKU code is the last two characters of the scanned serial; e.g.
                     // "ABC1234-XY" gives "XY". Find returns null when no SKU has that code,
                     // leaving SkuModel null.
-                    var skuCode_ = _deviceSerialNumberExpected.Substring(_deviceSerialNumberExpected.Length - 2);
-                    _currentDeviceConnected.SkuModel = App.Skus.Find(x => x.Code == skuCode_);
+                    var skuCode = _deviceSerialNumberExpected.Substring(_deviceSerialNumberExpected.Length - 2);
+                    _currentDeviceConnected.SkuModel = App.Skus.Find(x => x.Code == skuCode);
                     SaveBLEDeviceInDB();
                 }
                 else
@@ -269,8 +269,8 @@ namespace Quavefen.ViewModels.ScanDeviceModels
                         return;
                     }
 
-                    var skuCode_ = _deviceSerialNumberExpected.Substring(_deviceSerialNumberExpected.Length - 2);
-                    _currentDeviceConnected.SkuModel = App.Skus.Find(x => x.Code == skuCode_);
+                    var skuCode = _deviceSerialNumberExpected.Substring(_deviceSerialNumberExpected.Length - 2);
+                    _currentDeviceConnected.SkuModel = App.Skus.Find(x => x.Code == skuCode);
 
                     var response = await CustomerDeviceService.ActivateCustomerDeviceAsync(_currentDeviceConnected);
                     if (response.ErrorResponseModel == null)

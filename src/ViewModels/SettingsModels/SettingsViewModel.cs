@@ -62,13 +62,13 @@ namespace Quavefen.ViewModels.SettingsModels
         }
         public ICommand MenuBtnCommand
         {
-            get => _actMenuBtn;
+            get => _menuBtnCommand;
             set
             {
-                if (Equals(_actMenuBtn, value))
+                if (Equals(_menuBtnCommand, value))
                     return;
 
-                _actMenuBtn = value;
+                _menuBtnCommand = value;
                 OnPropertyChanged();
             }
         }
@@ -77,7 +77,7 @@ namespace Quavefen.ViewModels.SettingsModels
         private readonly BLEService _bleService;
         private ICommand _settingsItemSelectedCommand;
         private ICommand _logoutCommand;
-        private ICommand _actMenuBtn;
+        private ICommand _menuBtnCommand;
         public SettingsViewModel(INavigation navigation)
         {
             _navigation = navigation;

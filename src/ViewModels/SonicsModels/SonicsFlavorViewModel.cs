@@ -349,13 +349,13 @@ namespace Quavefen.ViewModels.SonicsModels
                     _sonicsGroupModelReceived.Sonics[i].Padding = new Thickness(12.5, 20, 25, 5);
                 }
 
-                List<DBConsumptionEventModel> consumptionEventModel = App.Database.GetDBConsumptionEventModelsBySonicID(_sonicsGroupModelReceived.Sonics[i].SonicID);
+                List<DBConsumptionEventModel> consumptionEventModels = App.Database.GetDBConsumptionEventModelsBySonicID(_sonicsGroupModelReceived.Sonics[i].SonicID);
                 // Total puff duration as a percentage of Constants.sonicDurationMax. For example,
                 // a sum of 300 with a maximum of 600 gives 50. It can go over 100 and is clamped
                 // below.
-                double sonicDurationNextSonicLeft = (consumptionEventModel.Sum(item => item.Duration) * 100) / Constants.sonicDurationMax;
-                _sonicsGroupModelReceived.Sonics[i].PuffConsumed = consumptionEventModel.Count();
-                _sonicsGroupModelReceived.Sonics[i].LiquidConsumed = UtilHelper.LimitToRange(Convert.ToInt32(sonicDurationNextSonicLeft), 0, 100);
+                double liquidConsumedPercentage = (consumptionEventModels.Sum(item => item.Duration) * 100) / Constants.sonicDurationMax;
+                _sonicsGroupModelReceived.Sonics[i].PuffConsumed = consumptionEventModels.Count();
+                _sonicsGroupModelReceived.Sonics[i].LiquidConsumed = UtilHelper.LimitToRange(Convert.ToInt32(liquidConsumedPercentage), 0, 100);
 
             }
 

@@ -701,9 +701,8 @@ namespace Quavefen.Services
             {
                 return await device.GetServicesAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return await Task.FromResult<IReadOnlyList<IService>>(null);
             }
         }
@@ -714,9 +713,8 @@ namespace Quavefen.Services
             {
                 return await device.GetServiceAsync(serviceGuid);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return await Task.FromResult<IService>(null);
             }
         }
@@ -727,9 +725,8 @@ namespace Quavefen.Services
             {
                 return await service.GetCharacteristicsAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return await Task.FromResult<IReadOnlyList<ICharacteristic>>(null);
             }
         }
@@ -740,9 +737,8 @@ namespace Quavefen.Services
             {
                 return await service.GetCharacteristicAsync(guidCharacteristic);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return await Task.FromResult<ICharacteristic>(null);
             }
         }
@@ -759,9 +755,8 @@ namespace Quavefen.Services
             {
                 return await characteristic.ReadAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return await Task.FromResult<byte[]>(null);
             }
         }
@@ -784,9 +779,8 @@ namespace Quavefen.Services
 
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -805,9 +799,8 @@ namespace Quavefen.Services
                     characteristic.WriteType = CharacteristicWriteType.WithoutResponse;
                     await characteristic.WriteAsync(bytes);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    _ = ex;
                 }
             });
         }
@@ -819,9 +812,8 @@ namespace Quavefen.Services
                 await characteristic.StartUpdatesAsync();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -841,9 +833,8 @@ namespace Quavefen.Services
                 await characteristic.StopUpdatesAsync();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 return false;
             }
         }
@@ -938,8 +929,7 @@ namespace Quavefen.Services
 
             if (bleDeviceModel != null)
             {
-                BLEDeviceModel foundBleDeviceModel = BLEDeviceModels.FirstOrDefault(d => d.GuidId == args.Device.Id);
-                foundBleDeviceModel?.Update();
+                bleDeviceModel.Update();
 
                 if (this.IsStateOn)
                 {
@@ -1003,8 +993,7 @@ namespace Quavefen.Services
 
             if (bleDeviceModel != null)
             {
-                BLEDeviceModel foundBleDeviceModel = BLEDeviceModels.FirstOrDefault(d => d.GuidId == args.Device.Id);
-                foundBleDeviceModel?.Update();
+                bleDeviceModel.Update();
 
                 if (this.IsStateOn)
                 {

@@ -196,25 +196,22 @@ namespace Quavefen.Services
         {
             return RESTService.ExecuteWithRetryAsync(async () =>
             {
-                // This client is never used. Requests go through httpClientWithHandler.
-                using (var httpClient = new System.Net.Http.HttpClient())
+                var options = new GraphQLHttpClientOptions
                 {
-                    var options = new GraphQLHttpClientOptions
-                    {
-                        EndPoint = new Uri(Constants.apiGraphQLBaseUrl),
-                    };
+                    EndPoint = new Uri(Constants.apiGraphQLBaseUrl),
+                };
 
-                    var httpMessageHandler = new HttpClientHandler();
+                var httpMessageHandler = new HttpClientHandler();
 
-                    using var httpClientWithHandler = new System.Net.Http.HttpClient(httpMessageHandler);
+                using var httpClient = new System.Net.Http.HttpClient(httpMessageHandler);
 
-                    var graphQLClient = new GraphQLHttpClient(options, new NewtonsoftJsonSerializer(), httpClientWithHandler);
+                var graphQLClient = new GraphQLHttpClient(options, new NewtonsoftJsonSerializer(), httpClient);
 
-                    graphQLClient.HttpClient.DefaultRequestHeaders.Add(Constants.headerKeyNameAuth, Constants.keyAuth);
+                graphQLClient.HttpClient.DefaultRequestHeaders.Add(Constants.headerKeyNameAuth, Constants.keyAuth);
 
-                    var graphQLRequest = new GraphQLRequest
-                    {
-                        Query = @"
+                var graphQLRequest = new GraphQLRequest
+                {
+                    Query = @"
 			            query NebEventParamDevice($deviceSN: String!, $ts1: bigint , $ts2: bigint, $userID: bigint) {
                             neb_consumption_event(
                                 where: {
@@ -232,43 +229,42 @@ namespace Quavefen.Services
                                 duration
                                 timestamp
                             }}",
-                        OperationName = "NebEventParamDevice",
-                        Variables = new { deviceSN = deviceSerialNumber, ts1 = int.Parse(timestampStart), ts2 = int.Parse(timestampEnd), userID = int.Parse(_userIDPreferences) }
-                    };
+                    OperationName = "NebEventParamDevice",
+                    Variables = new { deviceSN = deviceSerialNumber, ts1 = int.Parse(timestampStart), ts2 = int.Parse(timestampEnd), userID = int.Parse(_userIDPreferences) }
+                };
 
-                    var consumptionEventListResponseModel = new ConsumptionEventListResponseModel();
+                var consumptionEventListResponseModel = new ConsumptionEventListResponseModel();
 
-                    try
+                try
+                {
+                    var response = await graphQLClient.SendQueryAsync<ConsumptionEventListResponseModel>(graphQLRequest);
+
+                    if (response.Errors != null)
                     {
-                        var response = await graphQLClient.SendQueryAsync<ConsumptionEventListResponseModel>(graphQLRequest);
-
-                        if (response.Errors != null)
-                        {
-                            consumptionEventListResponseModel.ErrorResponseModel = response.Errors[0].Message;
-                        }
-                        else
-                        {
-                            consumptionEventListResponseModel.ConsumptionEventModels = response.Data.ConsumptionEventModels;
-
-                            // The lookup is synchronous: null when no device has this serial.
-                            var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumber(deviceSerialNumber);
-                            if (dBDeviceModel != null)
-                            {
-                                // Records the sync time in Unix seconds as a string, for example
-                                // "1700000000".
-                                dBDeviceModel.LastConsumptionEventsSynced = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
-                                App.Database.SaveDBDeviceModel(dBDeviceModel);
-                            }
-                        }
-
-                        return consumptionEventListResponseModel;
+                        consumptionEventListResponseModel.ErrorResponseModel = response.Errors[0].Message;
                     }
-                    catch (Exception e)
+                    else
                     {
-                        UserDialogs.Instance.ErrorToast(AppResources.ConsumptionEventsError, TimeSpan.FromMilliseconds(Constants.durationToast));
-                        consumptionEventListResponseModel.ErrorResponseModel = e.Message;
-                        return consumptionEventListResponseModel;
+                        consumptionEventListResponseModel.ConsumptionEventModels = response.Data.ConsumptionEventModels;
+
+                        // The lookup is synchronous: null when no device has this serial.
+                        var dBDeviceModel = App.Database.GetDBDeviceModelBySerialNumber(deviceSerialNumber);
+                        if (dBDeviceModel != null)
+                        {
+                            // Records the sync time in Unix seconds as a string, for example
+                            // "1700000000".
+                            dBDeviceModel.LastConsumptionEventsSynced = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+                            App.Database.SaveDBDeviceModel(dBDeviceModel);
+                        }
                     }
+
+                    return consumptionEventListResponseModel;
+                }
+                catch (Exception e)
+                {
+                    UserDialogs.Instance.ErrorToast(AppResources.ConsumptionEventsError, TimeSpan.FromMilliseconds(Constants.durationToast));
+                    consumptionEventListResponseModel.ErrorResponseModel = e.Message;
+                    return consumptionEventListResponseModel;
                 }
             });
         }

@@ -94,10 +94,6 @@ namespace Quavefen.Services
                     var responseMessage = await httpClient.PostAsync(Constants.activateDeviceEndpoint, content);
                     var responseContent = await responseMessage.Content.ReadAsStringAsync();
 
-                    // The response is parsed before the status check. If the body is not valid
-                    // JSON, this throws even for an error status.
-                    var activateCustomerDeviceResponse = JsonConvert.DeserializeObject<ActivateCustomerDeviceResponse>(responseContent);
-
                     var customerDeviceResponse = new ActivateCustomerDeviceResponse();
 
                     if (!responseMessage.IsSuccessStatusCode)
@@ -146,8 +142,6 @@ namespace Quavefen.Services
 
                     var responseMessage = await httpClient.PostAsync(Constants.patchDeviceEndpoint, content);
                     var responseContent = await responseMessage.Content.ReadAsStringAsync();
-
-                    var patchCustomerDeviceResponse = JsonConvert.DeserializeObject<PatchCustomerDeviceResponse>(responseContent);
 
                     var customerDeviceResponse = new PatchCustomerDeviceResponse();
 
@@ -203,8 +197,6 @@ namespace Quavefen.Services
 
                     var responseMessage = await httpClient.SendAsync(request);
                     var responseContent = await responseMessage.Content.ReadAsStringAsync();
-
-                    var customerDevices = JsonConvert.DeserializeObject<DeleteCustomerDeviceResponse>(responseContent);
 
                     var customerDeviceResponse = new DeleteCustomerDeviceResponse();
 

@@ -594,8 +594,7 @@ namespace Quavefen.ViewModels
 
         ChartEntry CreateEntry(List<DBConsumptionEventModel> events, DateTime dateTime)
         {
-            var value = DefaultChartEntryColor;
-            SKColor entryColor = SKColor.Parse(value.ToHex());
+            SKColor entryColor = SKColor.Parse(DefaultChartEntryColor.ToHex());
             // The label stays null if the period is not one of the three known strings.
             string entryLabel = null;
 

@@ -14,8 +14,7 @@ namespace Quavefen.Pages.DevicesPages
             InitializeComponent();
             // The view model receives this page's Navigation, so it can push or pop pages on the
             // stack this page belongs to.
-            DetailsDeviceViewModel devicesViewModel = new DetailsDeviceViewModel(Navigation, bleDeviceModel);               
-            this.BindingContext = devicesViewModel;
+            this.BindingContext = new DetailsDeviceViewModel(Navigation, bleDeviceModel);
         }
     }
 }

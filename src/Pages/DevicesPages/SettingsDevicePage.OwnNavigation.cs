@@ -13,8 +13,7 @@ namespace Quavefen.Pages.DevicesPages
             InitializeComponent();
             // The view model gets this page's Navigation; the XAML binds its back, update and
             // delete commands.
-            var vm = new SettingsDeviceViewModel(Navigation, bleDeviceModel);
-            BindingContext = vm;
+            BindingContext = new SettingsDeviceViewModel(Navigation, bleDeviceModel);
         }
     }
 }

@@ -11,11 +11,9 @@ namespace Quavefen.Pages.DevicesPages
         public UpdateDevicePage(BLEDeviceModel bleDeviceModel)
         {
             InitializeComponent();
-            UpdateDeviceViewModel viewModel = new UpdateDeviceViewModel(this.Navigation, bleDeviceModel);
-
             // The XAML binds IsUpdating, UpdateProgress, BLEDeviceModel and both commands against
             // this view model.
-            BindingContext = viewModel;
+            BindingContext = new UpdateDeviceViewModel(this.Navigation, bleDeviceModel);
 
 
         }

@@ -10,8 +10,7 @@ namespace Quavefen.Pages.LoginPages
         {
             InitializeComponent();
             // The view model gets this page's Navigation to move between screens.
-            ForgotPasswordViewModel forgot = new ForgotPasswordViewModel(Navigation);
-            BindingContext = forgot;
+            BindingContext = new ForgotPasswordViewModel(Navigation);
         }
     }
 }

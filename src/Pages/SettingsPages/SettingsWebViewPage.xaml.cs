@@ -13,9 +13,7 @@ namespace Quavefen.Pages.SettingsPages
             // InitializeComponent must run first so the loader fields exist before WebView events
             // fire.
             InitializeComponent();
-            var viewModel = new SettingsWebViewModel(Navigation,title,url);
-           
-            BindingContext = viewModel;
+            BindingContext = new SettingsWebViewModel(Navigation,title,url);
         }
 
         void WebviewNavigating(object sender, WebNavigatingEventArgs e)

@@ -17,10 +17,9 @@ namespace Quavefen.Pages.SonicsPages
             InitializeComponent();
 
             // The view model receives this page's Navigation.
-            var sonicsFlavorViewModel = new SonicsFlavorViewModel
+            BindingContext = new SonicsFlavorViewModel
                 (Navigation,
                  sonicsGroupModel);
-            BindingContext = sonicsFlavorViewModel;
         }
     }
 }

@@ -13,8 +13,7 @@ namespace Quavefen.Pages.SonicsPages
         {
             InitializeComponent();
             // The view model gets this page's Navigation so its commands can push pages from here.
-            var vm = new SonicsViewModel(Navigation);
-            BindingContext = vm;
+            BindingContext = new SonicsViewModel(Navigation);
         }
 
         void MenuBtnClicked(object sender, EventArgs e)

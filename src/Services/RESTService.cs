@@ -143,7 +143,7 @@ namespace Quavefen.Services
             }
             catch (Exception e)
             {
-                UserDialogs.Instance.ErrorToast(e.Message, TimeSpan.FromMilliseconds(3000));
+                UserDialogs.Instance.ErrorToast(e.Message, TimeSpan.FromMilliseconds(Constants.durationToast));
                 return null;
             }
             finally

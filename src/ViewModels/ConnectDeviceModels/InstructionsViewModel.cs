@@ -190,12 +190,12 @@ namespace Quavefen.ViewModels.ConnectDeviceModels
         {
             // Substring with Length - 2 throws for a serial shorter than two characters, and
             // reading Length throws when the serial is null.
-            if (_deviceSerialNumberExpected.Substring(_deviceSerialNumberExpected.Length - 2) == "BL")
+            if (_deviceSerialNumberExpected.Substring(_deviceSerialNumberExpected.Length - 2) == Constants.endBlueDeviceSerialNumber)
             {
                 AnimationFile = "Animations/blue_device_pairing.json";
                 return;
             }
-            else if (_deviceSerialNumberExpected.Substring(_deviceSerialNumberExpected.Length - 2) == "BR")
+            else if (_deviceSerialNumberExpected.Substring(_deviceSerialNumberExpected.Length - 2) == Constants.endBrownDeviceSerialNumber)
             {
                 AnimationFile = "Animations/brown_device_pairing.json";
                 return;

@@ -161,7 +161,7 @@ namespace Quavefen
             // MainDisplayInfo reports pixels in the current orientation, so the result can differ
             // between portrait and landscape launches. Both dimensions must be within the limits;
             // a display over either one counts as general.
-            return DeviceDisplay.MainDisplayInfo.Width <= Constants.smallWightResolution && DeviceDisplay.MainDisplayInfo.Height <= Constants.smallHeightResolution;
+            return DeviceDisplay.MainDisplayInfo.Width <= Constants.smallWidthResolution && DeviceDisplay.MainDisplayInfo.Height <= Constants.smallHeightResolution;
         }
 
         #region Private Methods

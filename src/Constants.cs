@@ -35,7 +35,7 @@ namespace Quavefen
         public const string headerKeyNameAuth = "x-api-key";
         public static readonly string keyAuth = Environment.GetEnvironmentVariable("QUAVEFEN_API_KEY") ?? "local-consumption-key";
         /// <summary>Error code the back end answers for an unknown or expired bearer token.</summary>
-        public const string unauthenticedTokenErrorCode = "16";
+        public const string unauthenticatedTokenErrorCode = "16";
         #endregion
 
         #region Links
@@ -63,7 +63,7 @@ namespace Quavefen
         #region App
         /// <summary>Milliseconds.</summary>
         public const int durationToast = 3000;
-        public const double smallWightResolution = 750;
+        public const double smallWidthResolution = 750;
         public const double smallHeightResolution = 1334;
         public static readonly string databasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quavefen.db3");
         public const SQLiteOpenFlags flags = SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.SharedCache;

@@ -86,7 +86,7 @@ namespace Quavefen.Helpers
                     }
 
                     var errorResponseModel = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent);
-                    if (errorResponseModel == null || errorResponseModel.Code.ToString() == Constants.unauthenticedTokenErrorCode)
+                    if (errorResponseModel == null || errorResponseModel.Code.ToString() == Constants.unauthenticatedTokenErrorCode)
                     {
                         throw new HttpRequestException();
                     }

@@ -34,7 +34,7 @@ namespace Quavefen.Models
         public Guid GuidId { get; set; }
         public string SerialNumber { get; set; }
         public string DeviceName { get; set; }
-        public bool EnableSmartPhoneOutOfRrangeAlarm { get; set; }
+        public bool EnableSmartPhoneOutOfRangeAlarm { get; set; }
         public bool EnableLostMemoryAlarm { get; set; }
         public string UserReadableFirmwareVersionString { get; set; }
         private bool _isFirmwareUpdateAvailable;

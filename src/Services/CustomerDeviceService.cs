@@ -53,7 +53,7 @@ namespace Quavefen.Services
                             // The unauthenticated code is thrown rather than returned, so the
                             // retry wrapper gets a chance to act on it. Any other code is returned
                             // to the caller.
-                            if (error == Constants.unauthenticedTokenErrorCode)
+                            if (error == Constants.unauthenticatedTokenErrorCode)
                             {
                                 throw new System.Net.Http.HttpRequestException();
                             }
@@ -101,7 +101,7 @@ namespace Quavefen.Services
                         var error = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(error))
                         {
-                            if (error == Constants.unauthenticedTokenErrorCode)
+                            if (error == Constants.unauthenticatedTokenErrorCode)
                             {
                                 throw new System.Net.Http.HttpRequestException();
                             }
@@ -150,7 +150,7 @@ namespace Quavefen.Services
                         var error = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(error))
                         {
-                            if (error == Constants.unauthenticedTokenErrorCode)
+                            if (error == Constants.unauthenticatedTokenErrorCode)
                             {
                                 throw new System.Net.Http.HttpRequestException();
                             }
@@ -205,7 +205,7 @@ namespace Quavefen.Services
                         var error = JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(error))
                         {
-                            if (error == Constants.unauthenticedTokenErrorCode)
+                            if (error == Constants.unauthenticatedTokenErrorCode)
                             {
                                 // Setting this has no effect, because the exception thrown next
                                 // discards the local response.

@@ -58,7 +58,7 @@ namespace Quavefen.Services
                         string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(errorCode))
                         {
-                            if (errorCode == Constants.unauthenticedTokenErrorCode)
+                            if (errorCode == Constants.unauthenticatedTokenErrorCode)
                             {
                                 throw new HttpRequestException();
                             }
@@ -126,7 +126,7 @@ namespace Quavefen.Services
                             activateCustomerSonicResponse.ErrorResponseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent);
                             if (!string.IsNullOrEmpty(activateCustomerSonicResponse.ErrorResponseModel?.Code.ToString()))
                             {
-                                if (activateCustomerSonicResponse.ErrorResponseModel.Code.ToString() == Constants.unauthenticedTokenErrorCode)
+                                if (activateCustomerSonicResponse.ErrorResponseModel.Code.ToString() == Constants.unauthenticatedTokenErrorCode)
                                 {
                                     throw new HttpRequestException();
                                 }
@@ -199,7 +199,7 @@ namespace Quavefen.Services
                         string errorCode = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorResponseModel>(responseContent)?.Code.ToString();
                         if (!string.IsNullOrEmpty(errorCode))
                         {
-                            if (errorCode == Constants.unauthenticedTokenErrorCode)
+                            if (errorCode == Constants.unauthenticatedTokenErrorCode)
                             {
                                 // The error model set here is lost because the exception is thrown
                                 // right after; the retry path re-runs the whole request.

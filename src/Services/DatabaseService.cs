@@ -212,7 +212,7 @@ namespace Quavefen.Services
         #region Consumption Events
 
         /// <summary>
-        /// Get all consunption events by user.
+        /// Get all consumption events by user.
         /// </summary>
         /// <param name="userID">UserID</param>
         public List<DBConsumptionEventModel> GetAllDBConsumptionEventModelsByUser(int userID)
@@ -221,7 +221,7 @@ namespace Quavefen.Services
         }
 
         /// <summary>
-        /// Get all consunption events By UserID and not backend synchronized.
+        /// Get all consumption events By UserID and not backend synchronized.
         /// </summary>
         /// <param name="userID">UserID</param>
         public List<DBConsumptionEventModel> GetAllDBConsumptionEventModelsByUserAndNotBackendSynchronised(int userID)
@@ -230,7 +230,7 @@ namespace Quavefen.Services
         }
 
         /// <summary>
-        /// Get all consunption events by sonicID.
+        /// Get all consumption events by sonicID.
         /// </summary>
         /// <param name="sonicID">SonicID</param>
         public List<DBConsumptionEventModel> GetDBConsumptionEventModelsBySonicID(string sonicID)

@@ -489,7 +489,7 @@ namespace Quavefen.ViewModels
         public BarChart InitChart()
         {
             var entries = new List<ChartEntry>();
-            Orientation valueLabelOrienation;
+            Orientation valueLabelOrientation;
 
             if (TimePeriodSelected == "Last week" || TimePeriodSelected == "Last month")
             {
@@ -573,11 +573,11 @@ namespace Quavefen.ViewModels
             // Vertical value labels are used only for the 30-bar month view.
             if (TimePeriodSelected == "Last month")
             {
-                valueLabelOrienation = Orientation.Vertical;
+                valueLabelOrientation = Orientation.Vertical;
             }
             else
             {
-                valueLabelOrienation = Orientation.Horizontal;
+                valueLabelOrientation = Orientation.Horizontal;
             }
 
             // The #00FFFFFF background has zero alpha, so the chart is transparent over the page.
@@ -586,7 +586,7 @@ namespace Quavefen.ViewModels
                 Entries = entries,
                 BackgroundColor = SKColor.Parse("#00FFFFFF"),
                 LabelOrientation = Orientation.Horizontal,
-                ValueLabelOrientation = valueLabelOrienation,
+                ValueLabelOrientation = valueLabelOrientation,
                 LabelTextSize = 25f,
                 LabelColor = SKColor.Parse(((Color)Application.Current.Resources["ChartLabelTextColor"]).ToHex())
             };

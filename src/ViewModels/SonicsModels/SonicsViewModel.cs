@@ -194,12 +194,12 @@ namespace Quavefen.ViewModels.SonicsModels
             IsRefreshing = true;
             // An empty collection is shown at once while loading, then replaced.
             SonicsGroupModels = new ObservableCollection<SonicsGroupModel>();
-            SonicsGroupModels = await InitSonicsGroupsColletion();
+            SonicsGroupModels = await InitSonicsGroupsCollection();
             IsRefreshing = false;
             IsViewRefreshing = false;
         }
 
-        async Task<ObservableCollection<SonicsGroupModel>> InitSonicsGroupsColletion()
+        async Task<ObservableCollection<SonicsGroupModel>> InitSonicsGroupsCollection()
         {
 
             /* Get all DBSonicModels for user */
